@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace TorvoTor.Views.Settings;
+
+public partial class SettingsInstallingView : UserControl
+{
+    public SettingsInstallingView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,37 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using TorvoTor.ViewModels;
+
+namespace TorvoTor.Views;
+
+public partial class InstalledAppsView : UserControl
+{
+    private InstalledAppsViewModel? _loaded;
+
+    public InstalledAppsView()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) => Hook();
+        AttachedToVisualTree += (_, _) => Hook();
+    }
+
+    private async void Hook()
+    {
+        if (DataContext is not InstalledAppsViewModel vm || ReferenceEquals(vm, _loaded) ||
+            this.GetVisualRoot() is null) return;
+        _loaded = vm;
+        // Open the diagnostic console as its own window, owned by the window hosting this view.
+        vm.OnRequestDebugConsole += console =>
+        {
+            if (TopLevel.GetTopLevel(this) is Window owner) new DebugConsoleWindow(console).Show(owner);
+        };
+        await vm.LoadCommand.ExecuteAsync(null);
+    }
+
+    private void OnMoreClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (sender is Control c && c.Parent is Control p)
+            p.ContextFlyout?.ShowAt(c);
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace TorvoTor.Views.Settings;
+
+public partial class SettingsBackupView : UserControl
+{
+    public SettingsBackupView()
+    {
+        InitializeComponent();
+    }
+}
