@@ -4,6 +4,7 @@ using TorvoTor.Interfaces;
 using TorvoTor.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;

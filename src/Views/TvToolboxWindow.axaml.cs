@@ -96,7 +96,7 @@ public partial class TvToolboxWindow : Window
         Grid.SetColumn(button, column);
 
         var content = new LocalizeExtension(textKey).ProvideValue(serviceProvider);
-        if (content is IBinding contentBinding)
+        if (content is BindingBase contentBinding)
             button.Bind(ContentControl.ContentProperty, contentBinding);
         else
             button.Content = content;

@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Controls.Shapes;
 using Avalonia.Markup.Xaml;
 using FluentAvalonia.UI.Controls;
@@ -14,8 +15,8 @@ using FluentAvalonia.UI.Windowing;
 using TorvoTor.Extensions;
 using TorvoTor.Models;
 using TorvoTor.Services;
+using TorvoTor.ViewModels;
 using ToolboxItem = TorvoTor.Models.ToolboxItem;
-using SymbolIconSource = FluentAvalonia.UI.Controls.SymbolIconSource;
 
 namespace TorvoTor.Views;
 
@@ -28,6 +29,12 @@ public partial class TvToolboxWindow : Window
 
     public TvToolboxWindow(string ip) : this()
     {
+        var vm = new TvToolboxViewModel(ip);
+        DataContext = vm;
+        AppsList.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => BuildAppItem());
+        SystemAppsList.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => (Control)XamlClosure_21.Build_2(App.Services));
+        AgentAppsList.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => BuildAgentAppRow(App.Services));
+        Opened += async (_, _) => await vm.LoadAsync();
     }
 
     private static Control BuildAppItem()
@@ -98,7 +105,7 @@ public partial class TvToolboxWindow : Window
         };
         Grid.SetColumn(launchButton, 2);
         var launchContent = new LocalizeExtension("lblToolboxLaunch").ProvideValue(null);
-        if (launchContent is IBinding launchBinding)
+        if (launchContent is BindingBase launchBinding)
             launchButton.Bind(ContentControl.ContentProperty, launchBinding);
         else
             launchButton.Content = launchContent;

@@ -207,7 +207,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
         {
             row.Label = L(row.LabelKey);
             row.Summary = row.Page == Page.Language
-                ? Application.SelectedLanguage?.Name ?? string.Empty
+                ? Application.SelectedLanguage?.DisplayName ?? string.Empty
                 : row.SummaryKey is null ? string.Empty : L(row.SummaryKey);
             row.IsSelected = row.Page == SelectedPage;
         }

@@ -19,7 +19,7 @@ public partial class InstalledAppsView : UserControl
     private async void Hook()
     {
         if (DataContext is not InstalledAppsViewModel vm || ReferenceEquals(vm, _loaded) ||
-            this.GetVisualRoot() is null) return;
+            VisualRoot is null) return;
         _loaded = vm;
         // Open the diagnostic console as its own window, owned by the window hosting this view.
         vm.OnRequestDebugConsole += console =>

@@ -82,7 +82,7 @@ namespace TorvoTor.Views {
             private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, global::System.IServiceProvider serviceProvider)
             {
                 object value = new LocalizeExtension(key).ProvideValue(serviceProvider);
-                if (value is IBinding binding)
+                if (value is BindingBase binding)
                 {
                     target.Bind(property, binding);
                 }

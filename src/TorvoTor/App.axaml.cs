@@ -1,0 +1,51 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Styling;
+using Microsoft.Extensions.DependencyInjection;
+using TorvoTor.Helpers;
+using TorvoTor.Interfaces;
+using TorvoTor.Services;
+using TorvoTor.ViewModels;
+using TorvoTor.Views;
+
+namespace TorvoTor;
+
+public partial class App : Application
+{
+    /// <summary>The container the views reach for their services.</summary>
+    public static IServiceProvider Services { get; private set; } = null!;
+
+    public override void Initialize()
+    {
+        TransformAnimator.Register();
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    public static IServiceProvider BuildServices()
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton<ILocalizationService, LocalizationService>();
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton<AppSettingsViewModel>();
+        services.AddSingleton<AppIconsViewModel>();
+        services.AddSingleton<SettingsViewModel>();
+        services.AddSingleton<RemoteViewModel>();
+        services.AddSingleton<InstalledAppsViewModel>();
+        services.AddSingleton<MainWindowViewModel>();
+        return services.BuildServiceProvider();
+    }
+
+    public static MainWindow CreateMainWindow() =>
+        new() { DataContext = Services.GetRequiredService<MainWindowViewModel>() };
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        Services = BuildServices();
+        Services.GetRequiredService<ILocalizationService>();
+        RequestedThemeVariant = AppSettings.Default.DarkMode ? ThemeVariant.Dark : ThemeVariant.Light;
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.MainWindow = CreateMainWindow();
+        base.OnFrameworkInitializationCompleted();
+    }
+}

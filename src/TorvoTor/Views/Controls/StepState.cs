@@ -1,0 +1,3 @@
+namespace TorvoTor.Views.Controls;
+
+public enum StepState { Todo, Active, Done, Failed }
