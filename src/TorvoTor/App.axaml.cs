@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Microsoft.Extensions.DependencyInjection;
+using TorvoTor.Certificate;
 using TorvoTor.Helpers;
 using TorvoTor.Interfaces;
 using TorvoTor.Services;
@@ -27,6 +28,9 @@ public partial class App : Application
         var services = new ServiceCollection();
         services.AddSingleton<ILocalizationService, LocalizationService>();
         services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton<TvContext>();
+        services.AddSingleton<SdbClient>();
+        services.AddSingleton<SamsungCertificateService>();
         services.AddSingleton<AppSettingsViewModel>();
         services.AddSingleton<AppIconsViewModel>();
         services.AddSingleton<SettingsViewModel>();

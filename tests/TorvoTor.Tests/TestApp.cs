@@ -1,8 +1,10 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using TorvoTor.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+[assembly: AssemblyFixture(typeof(StandInsFixture))]
 
 namespace TorvoTor.Tests;
 
@@ -11,9 +13,8 @@ public static class TestApp
 {
     public static readonly string ConfigHome = Directory.CreateTempSubdirectory("torvotor-test-").FullName;
 
-    public static AppBuilder BuildAvaloniaApp()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-    }
+    [ModuleInitializer]
+    internal static void UseTempDataFolder() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }

@@ -12,7 +12,19 @@ public partial class DebugConsoleViewModel : ViewModelBase
 {
     public event Action? OnRequestClose;
 
-    public string Title { get; init; } = string.Empty;
+    /// <summary>The console for one app on the TV; its DevTools port is what <c>sdb ... shell 0 debug APPID</c> printed.</summary>
+    public DebugConsoleViewModel(string tvIp, string appId, int devToolsPort)
+    {
+        TvIp = tvIp;
+        AppId = appId;
+        DevToolsPort = devToolsPort;
+    }
+
+    public string TvIp { get; }
+    public string AppId { get; }
+    public int DevToolsPort { get; }
+
+    public string Title => AppId;
     public ObservableCollection<ConsoleRowViewModel> Rows { get; } = new();
     public ObservableCollection<DevToolsTarget> Targets { get; } = new();
     public ObservableCollection<string> AvailableServiceIds { get; } = new();

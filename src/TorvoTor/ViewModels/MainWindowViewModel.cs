@@ -86,22 +86,6 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public bool LicenseIsUltimate => IsUltimateMode;
 
-    [RelayCommand]
-    private Task ToggleMode() => AskLicenseAsync();
-
-    [RelayCommand]
-    private Task UltimateOrBuy() => AskLicenseAsync();
-
-    [RelayCommand]
-    private void ResetBasicMode()
-    {
-        IsProMode = IsUltimateMode = false;
-        LicenseLabel = "Basic";
-    }
-
-    /// <summary>Asks the licence server for Pro; the mode changes only when it says yes.</summary>
-    public virtual Task AskLicenseAsync() => Task.CompletedTask;
-
     // ----- account (the Samsung account used for certificates) -----
 
     public bool CloudAuthAvailable => true;
@@ -118,34 +102,6 @@ public partial class MainWindowViewModel : ViewModelBase
         SettingsVm.PushedPage = null;
     }
 
-    // ----- the chosen TV -----
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasMcTv))]
-    private string mcTvDeviceModel = string.Empty;
-
-    public bool HasMcTv => !string.IsNullOrEmpty(McTvDeviceModel);
-
-    public TvStatus TvMicroG { get; } = new();
-
-    [ObservableProperty]
-    private string tvName = string.Empty;
-
-    [ObservableProperty]
-    private string tvSubtitle = string.Empty;
-
-    [ObservableProperty]
-    private string statusText = string.Empty;
-
-    [RelayCommand]
-    private Task ChooseTv() => Task.CompletedTask;
-
-    [RelayCommand]
-    private Task ShowDeviceInfo() => Task.CompletedTask;
-
-    [RelayCommand]
-    private void OpenToolbox() { }
-
     // ----- the pin sheet (kept hidden, as its XAML has it) -----
 
     public Geometry? CurrentPinIcon => null;
@@ -161,31 +117,6 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool IsDownloadPanelVisible => false;
     public bool DownloadPinOpen => false;
     public bool WatchPinOpen => false;
-
-    // ----- catalog -----
-
-    public ObservableCollection<CatalogGroup> CatalogGroups { get; } = new();
-
-    public int CatalogColumns => 2;
-
-    [ObservableProperty]
-    private string keywordFilter = string.Empty;
-
-    [ObservableProperty]
-    private bool radar2ItemsBuilt;
-
-    [ObservableProperty]
-    private bool catalogIntegWarn;
-
-    [RelayCommand]
-    private void ShowAll(CatalogGroup? group) { }
-
-    [RelayCommand]
-    private Task OpenRow(CatalogRow? row) => Task.CompletedTask;
-
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    public Task EnsureReleasesLoadedAsync() => Task.CompletedTask;
 
     /// <summary>A category of the catalog with its rows.</summary>
     public partial class CatalogGroup : ObservableObject
