@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using TorvoTor.Certificate;
 using TorvoTor.Helpers;
 using TorvoTor.Interfaces;
+using TorvoTor.Packaging;
 using TorvoTor.Services;
 using TorvoTor.ViewModels;
 using TorvoTor.Views;
@@ -31,6 +32,7 @@ public partial class App : Application
         services.AddSingleton<TvContext>();
         services.AddSingleton<SdbClient>();
         services.AddSingleton<SamsungCertificateService>();
+        services.AddSingleton<InstallService>();
         services.AddSingleton<AppSettingsViewModel>();
         services.AddSingleton<AppIconsViewModel>();
         services.AddSingleton<SettingsViewModel>();

@@ -44,6 +44,7 @@ public sealed class AppSettings
     /// <summary>"automatic", "samsung" or "own".</summary>
     public string CertificateType { get; set; } = "automatic";
     public string OwnCertificatePath { get; set; } = string.Empty;
+    public string OwnCertificatePassword { get; set; } = string.Empty;
     public bool ForceSamsungLogin { get; set; }
     public bool DeletePrevious { get; set; }
     public bool TryOverwrite { get; set; } = true;
@@ -57,8 +58,19 @@ public sealed class AppSettings
     /// <summary>Extra TV DUIDs for the distributor certificate, one a line.</summary>
     public string TvDuids { get; set; } = string.Empty;
 
-    // ----- per app -----
+    // ----- per app (put into that app's package at install) -----
+    public bool TizenTubeEnabled { get; set; }
+    public string TizenTubeServerUrl { get; set; } = string.Empty;
+    public string JellyfinServerUrl { get; set; } = string.Empty;
+    /// <summary>The TV app's channels: a JSON array of {"name","url"}.</summary>
+    public string TvAppChannelsJson { get; set; } = string.Empty;
     public string CameraPipConfigJson { get; set; } = string.Empty;
+    /// <summary>A PNG every installed app gets as its icon; empty keeps each app's own.</summary>
+    public string AppIconPath { get; set; } = string.Empty;
+
+    // ----- catalog -----
+    public List<string> Favorites { get; set; } = new();
+    public List<string> AutoUpdateApps { get; set; } = new();
 
     public static AppSettings Load()
     {
