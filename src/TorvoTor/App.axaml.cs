@@ -49,6 +49,7 @@ public partial class App : Application
     {
         Services = BuildServices();
         Services.GetRequiredService<ILocalizationService>();
+        Services.GetRequiredService<SettingsViewModel>().PrepareCertificateHandler = () => Services.GetRequiredService<SamsungCertificateService>().PrepareAsync(Services.GetRequiredService<TvContext>().Ip);
         RequestedThemeVariant = AppSettings.Default.DarkMode ? ThemeVariant.Dark : ThemeVariant.Light;
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.MainWindow = CreateMainWindow();

@@ -41,7 +41,7 @@ public partial class AccountEmailWindow : Window
     {
         try
         {
-            Process.Start(new ProcessStartInfo { FileName = "https://account.samsung.com", UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = AppSettings.Default.SamsungAccountUrl, UseShellExecute = true });
         }
         catch (Exception ex)
         {

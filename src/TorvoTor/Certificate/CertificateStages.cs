@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using TorvoTor.Interfaces;
 
 namespace TorvoTor.Certificate;
@@ -32,5 +33,12 @@ public static class CertificateValidity
         return seconds >= 3600
             ? $"{seconds / 3600}:{seconds / 60 % 60:00}:{seconds % 60:00}"
             : $"{seconds / 60}:{seconds % 60:00}";
+    }
+
+    /// <summary>When all the certificates become valid (local time), or null when they already are.</summary>
+    public static DateTime? WaitUntil(DateTime now, params X509Certificate2[] certificates)
+    {
+        var from = certificates.Max(c => c.NotBefore);
+        return from > now ? from : null;
     }
 }
