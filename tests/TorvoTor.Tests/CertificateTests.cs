@@ -33,6 +33,7 @@ public class CertificateTests(StandInsFixture standIns)
         var service = App.Services.GetRequiredService<SamsungCertificateService>();
         App.Services.GetRequiredService<TvContext>().Device = new NetworkDevice(StandInsFixture.Tv1);
         AppSettings.Default.TvDuids = "EXTRA-DUID-1\n";
+        var browser = SamsungCertificateService.OpenBrowser;
         try
         {
             SamsungCertificateService.OpenBrowser = url => _ = http.GetAsync(url);
@@ -60,6 +61,7 @@ public class CertificateTests(StandInsFixture standIns)
         }
         finally
         {
+            SamsungCertificateService.OpenBrowser = browser;
             AppSettings.Default.ForceSamsungLogin = false;
             AppSettings.Default.TvDuids = string.Empty;
         }
