@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using TorvoTor.Helpers;
 using TorvoTor.Models;
@@ -54,8 +56,20 @@ public partial class TvPickerWindow : Window
             Close(new TvPickerResult(row.Device, false, false));
     }
 
+    /// <summary>Closes with the typed IP (IsManual); until one is typed, puts the cursor in the box.</summary>
     private void OnManualClick(object? sender, RoutedEventArgs e)
-        => Close(new TvPickerResult(null, true, false));
+    {
+        var text = IpBox.Text?.Trim() ?? string.Empty;
+        if (text.Split('.').Length == 4 && IPAddress.TryParse(text, out _))
+            Close(new TvPickerResult(new NetworkDevice(text), true, false));
+        else
+            IpBox.Focus();
+    }
+
+    private void OnIpKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter) OnManualClick(sender, e);
+    }
 
     private void OnRescanClick(object? sender, RoutedEventArgs e)
         => Close(new TvPickerResult(null, false, true));
