@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
@@ -84,6 +85,7 @@ public partial class MainWindowViewModel
         TvMicroG.IsLocalBridgeRunning = connected;
         ShowTv();
         StatusText = string.Format(L(info is null ? "statusTvNoAnswer" : connected ? "statusTvConnected" : "statusTvNoSdb"), TvName);
+        Trace.WriteLine($"[TV] {ip}: {info?.ModelName ?? "no answer"}, developer mode {info?.DeveloperMode}, sdb connected {connected}");
         IsBusy = false;
     }
 
@@ -163,7 +165,7 @@ public partial class MainWindowViewModel
         {
             StatusText = string.Format(L("statusLicenseUnreachable"), ex.Message);
         }
+        Trace.WriteLine("[License] " + plan + ": " + StatusText);
         IsBusy = false;
-        OnPropertyChanged(nameof(IsProMode)); // puts back the switch the user flipped when nothing changed
     }
 }

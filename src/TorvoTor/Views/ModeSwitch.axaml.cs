@@ -1,6 +1,8 @@
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
 
 namespace TorvoTor.Views;
 
@@ -24,4 +26,7 @@ public partial class ModeSwitch : UserControl
     public string LicenseLabel { get => GetValue(LicenseLabelProperty); set => SetValue(LicenseLabelProperty, value); }
     public bool LicenseIsUltimate { get => GetValue(LicenseIsUltimateProperty); set => SetValue(LicenseIsUltimateProperty, value); }
     public ICommand? UltimateCommand { get => GetValue(UltimateCommandProperty); set => SetValue(UltimateCommandProperty, value); }
+
+    /// <summary>The switch moves only when the licence server changes the mode, not by the click itself.</summary>
+    private void OnToggleClick(object? sender, RoutedEventArgs e) => ((ToggleButton)sender!).SetCurrentValue(ToggleButton.IsCheckedProperty, Pro);
 }
