@@ -31,6 +31,8 @@ public partial class App : Application
         services.AddSingleton<IDialogService, DialogService>();
         services.AddSingleton<TvContext>();
         services.AddSingleton<SdbClient>();
+        services.AddSingleton<TvApps>();
+        services.AddSingleton<Remote.SamsungRemoteClient>();
         services.AddSingleton<SamsungCertificateService>();
         services.AddSingleton<InstallService>();
         services.AddSingleton<AppSettingsViewModel>();

@@ -101,7 +101,7 @@ public partial class TvToolboxWindow : Window
         else
             button.Content = content;
 
-        button.Bind(Button.CommandProperty, new Binding("$parent[Window].DataContext." + commandName));
+        button.Bind(Button.CommandProperty, new Binding("$parent[Window].DataContext." + commandName) { TypeResolver = (_, _) => typeof(Window) });
         button.Bind(Button.CommandParameterProperty, new Binding());
         return button;
     }

@@ -109,7 +109,7 @@ public partial class TvToolboxWindow : Window
             launchButton.Bind(ContentControl.ContentProperty, launchBinding);
         else
             launchButton.Content = launchContent;
-        launchButton.Bind(Avalonia.Controls.Button.CommandProperty, new Binding("$parent[Window].DataContext.LaunchAppCommand"));
+        launchButton.Bind(Avalonia.Controls.Button.CommandProperty, new Binding("$parent[Window].DataContext.LaunchAppCommand") { TypeResolver = (_, _) => typeof(Window) });
         launchButton.Bind(Avalonia.Controls.Button.CommandParameterProperty, new Binding());
         grid.Children.Add(launchButton);
 

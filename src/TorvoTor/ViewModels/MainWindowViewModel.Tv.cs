@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace TorvoTor.ViewModels;
 
@@ -36,7 +37,8 @@ public partial class MainWindowViewModel
     private Task ShowDeviceInfo() => Task.CompletedTask;
 
     [RelayCommand]
-    private void OpenToolbox() { }
+    private void OpenToolbox() =>
+        new Views.TvToolboxWindow(App.Services.GetRequiredService<Services.TvContext>().Ip).Show(Services.DialogService.Owner!);
 
     [RelayCommand]
     private Task ToggleMode() => AskLicenseAsync();

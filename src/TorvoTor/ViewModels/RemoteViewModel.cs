@@ -1,21 +1,60 @@
+using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using TorvoTor.Remote;
+using TorvoTor.Services;
 
 namespace TorvoTor.ViewModels;
 
 /// <summary>The remote control over the chosen TV's remote-control WebSocket.</summary>
 public partial class RemoteViewModel : ViewModelBase
 {
+    private readonly TvContext _tv;
+    private readonly SamsungRemoteClient _client;
+    private Task? _connecting;
+    private bool _playing;
+
+    public RemoteViewModel(TvContext tv, SamsungRemoteClient client)
+    {
+        _tv = tv;
+        _client = client;
+        tv.PropertyChanged += OnTvChanged;
+    }
+
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SendKeyCommand), nameof(PlayPauseCommand))]
     private bool isConnected;
 
+    private async void OnTvChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(TvContext.Ip)) await ConnectCommand.ExecuteAsync(null);
+    }
+
+    /// <summary>Connects to the chosen TV (once at a time; nothing to do when already connected to it).</summary>
     [RelayCommand]
-    private Task Connect() => Task.CompletedTask;
+    private Task Connect() => _connecting is { IsCompleted: false } ? _connecting : _connecting = ConnectAsync();
+
+    private async Task ConnectAsync()
+    {
+        if (_client.IsConnected && _client.Ip == _tv.Ip) return;
+        IsConnected = false;
+        _playing = false;
+        if (!_tv.HasTv) _client.Disconnect();
+        else IsConnected = await _client.ConnectAsync(_tv.Ip, "TorvoTor", TimeSpan.FromSeconds(5));
+    }
 
     [RelayCommand(CanExecute = nameof(IsConnected))]
-    private Task SendKey(string? key) => Task.CompletedTask;
+    private async Task SendKey(string? key)
+    {
+        if (IsConnected && SamsungRemoteKeys.IsKnown(key) && !await _client.SendKeyAsync(key!)) IsConnected = false;
+    }
 
+    /// <summary>Play and pause in turn.</summary>
     [RelayCommand(CanExecute = nameof(IsConnected))]
-    private Task PlayPause() => Task.CompletedTask;
+    private async Task PlayPause()
+    {
+        if (!IsConnected) return;
+        await SendKey(_playing ? SamsungRemoteKeys.Pause : SamsungRemoteKeys.Play);
+        _playing = !_playing;
+    }
 }
