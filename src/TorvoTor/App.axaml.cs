@@ -34,6 +34,10 @@ public partial class App : Application
         services.AddSingleton<SamsungCertificateService>();
         services.AddSingleton<InstallService>();
         services.AddSingleton<AppSettingsViewModel>();
+        services.AddSingleton<IAppSettingsProvider, TizenTubeSettingsProvider>();
+        services.AddSingleton<IAppSettingsProvider, JellyfinSettingsProvider>();
+        services.AddSingleton<IAppSettingsProvider, TvAppSettingsProvider>();
+        services.AddSingleton<IAppSettingsProvider, CameraPipSettingsProvider>();
         services.AddSingleton<AppIconsViewModel>();
         services.AddSingleton<SettingsViewModel>();
         services.AddSingleton<RemoteViewModel>();

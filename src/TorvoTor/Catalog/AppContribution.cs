@@ -1,3 +1,4 @@
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
@@ -66,10 +67,13 @@ public sealed class AppContribution
         entry["license"] = License.Trim();
         entry["adult"] = Adult;
         if (!string.IsNullOrWhiteSpace(Notes)) entry["notes"] = Notes.Trim();
-        return JsonSerializer.Serialize(entry, new JsonSerializerOptions { WriteIndented = true });
+        // Relaxed escaping: the entry is read by people on GitHub ("Für", "&" stay as typed); URL-escaping follows.
+        return JsonSerializer.Serialize(entry, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
     }
 
-    private string FileName => Regex.Replace(Name.Trim().ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-') + ".json";
+    private string FileName => Slug(Name) is { Length: > 0 } slug ? slug + ".json" : Slug(Repo.Split('/')[^1]) + ".json";
+
+    private static string Slug(string text) => Regex.Replace(text.Trim().ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
 
     /// <summary>GitHub's "new file" page in the catalog repository with the entry filled in.</summary>
     public string PullRequestUrl =>

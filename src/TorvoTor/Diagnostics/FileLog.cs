@@ -48,6 +48,9 @@ public sealed class FileLog : TraceListener
             TraceEventType.Verbose => "DEBUG",
             _ => "INFO"
         }, message);
+
+    public override void TraceEvent(TraceEventCache? eventCache, string source, TraceEventType eventType, int id, string? format, params object?[]? args) =>
+        TraceEvent(eventCache, source, eventType, id, args is null ? format : string.Format(CultureInfo.InvariantCulture, format ?? "", args));
 }
 
 /// <summary>Sends Avalonia's warnings and errors to <see cref="Trace"/>. A binding whose chain meets a

@@ -20,11 +20,16 @@ public static class LogReader
     {
         if (!Directory.Exists(directory)) return Array.Empty<LogSession>();
         return new DirectoryInfo(directory).GetFiles("*.log")
-            .Select(f => new LogSession(f.FullName, f.CreationTime < f.LastWriteTime ? f.CreationTime : f.LastWriteTime,
+            .Select(f => new LogSession(f.FullName, Started(f),
                 string.Equals(f.FullName, FileLog.CurrentPath is null ? null : System.IO.Path.GetFullPath(FileLog.CurrentPath), StringComparison.Ordinal)))
             .OrderByDescending(s => s.IsCurrent).ThenByDescending(s => s.Path, StringComparer.Ordinal)
             .ToList();
     }
+
+    /// <summary>When the run began: from FileLog's file name (torvotor-yyyyMMdd-HHmmss-fff.log), else the file's time.</summary>
+    private static DateTime Started(FileInfo file) =>
+        DateTime.TryParseExact(System.IO.Path.GetFileNameWithoutExtension(file.Name).Replace("torvotor-", ""), "yyyyMMdd-HHmmss-fff",
+            CultureInfo.InvariantCulture, DateTimeStyles.None, out var started) ? started : file.LastWriteTime;
 
     /// <summary>The file's entries; a line without a time and level continues the entry above it.</summary>
     public static IReadOnlyList<LogEntry> Read(string path)
@@ -77,7 +82,8 @@ public static class LogReader
         var text = new StringBuilder();
         foreach (var e in entries)
             text.Append(e.Time?.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)).Append(" [")
-                .Append(e.Level.ToString().ToUpperInvariant()).Append("] ").AppendLine(e.Message);
+                .Append(e.Level switch { LogEntryLevel.Warning => "WARN", var l => l.ToString().ToUpperInvariant() })
+                .Append("] ").AppendLine(e.Message);
         return text.ToString();
     }
 }

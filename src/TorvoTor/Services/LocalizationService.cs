@@ -17,6 +17,9 @@ public sealed class LocalizationService : ILocalizationService
 
     public IReadOnlyList<string> Languages { get; }
 
+    /// <summary>The system's language, e.g. "de" (read once: <see cref="SetLanguage"/> changes the UI culture).</summary>
+    public static string SystemLanguage { get; } = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+
     public string CurrentLanguage { get; private set; } = "en";
 
     public event EventHandler? LanguageChanged;
@@ -35,8 +38,7 @@ public sealed class LocalizationService : ILocalizationService
         _current = _tables.GetValueOrDefault("en") ?? new();
 
         var settings = AppSettings.Default;
-        var system = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-        SetLanguage(settings.FollowSystemLanguage && _tables.ContainsKey(system) ? system : settings.Language);
+        SetLanguage(settings.FollowSystemLanguage && _tables.ContainsKey(SystemLanguage) ? SystemLanguage : settings.Language);
         Current = this;
         Extensions.LocalizedTexts.Instance.Attach(this);
     }

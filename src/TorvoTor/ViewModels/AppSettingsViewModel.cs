@@ -24,12 +24,13 @@ public partial class AppSettingsViewModel : ViewModelBase
         foreach (var code in localization.Languages)
             Languages.Add(new LanguageOption(code, new System.Globalization.CultureInfo(code).NativeName is var n ? char.ToUpper(n[0]) + n[1..] : code));
         selectedLanguage = Languages.FirstOrDefault(l => l.Code == localization.CurrentLanguage);
-        ReleaseChannels.Add(new NamedOption("stable", L("lblReleaseStable")));
-        ReleaseChannels.Add(new NamedOption("beta", L("lblReleaseBeta")));
-        selectedReleaseChannel = ReleaseChannels.FirstOrDefault(c => c.Value == S.ReleaseChannel) ?? ReleaseChannels[0];
+        BuildReleaseChannels();
         RefreshCertificates();
-        localization.LanguageChanged += (_, _) => OnPropertyChanged(string.Empty);
+        localization.LanguageChanged += (_, _) => { BuildReleaseChannels(); OnPropertyChanged(string.Empty); };
     }
+
+    /// <summary>Raised when a backup was imported: editors show the imported values.</summary>
+    public event EventHandler? Imported;
 
     private string L(string key) => _localization.GetString(key);
 
@@ -51,11 +52,25 @@ public partial class AppSettingsViewModel : ViewModelBase
     {
         if (value is null) return;
         S.Language = value.Code;
+        if (SystemLanguage is { } system && value != system) S.FollowSystemLanguage = false;
         S.Save();
+        OnPropertyChanged(nameof(FollowSystemLanguage));
         _localization.SetLanguage(value.Code);
     }
 
-    public bool FollowSystemLanguage { get => S.FollowSystemLanguage; set => Set(value, (s, v) => s.FollowSystemLanguage = v); }
+    /// <summary>On: the system's language when it has a table (from now and at each start); a language picked
+    /// by hand turns it off, so that the pick is kept.</summary>
+    public bool FollowSystemLanguage
+    {
+        get => S.FollowSystemLanguage;
+        set
+        {
+            Set(value, (s, v) => s.FollowSystemLanguage = v);
+            if (value && SystemLanguage is { } system) SelectedLanguage = system;
+        }
+    }
+
+    private LanguageOption? SystemLanguage => Languages.FirstOrDefault(l => l.Code == Services.LocalizationService.SystemLanguage);
 
     public string LanguageLabel => L("lblLanguage");
     public string FollowSystemLanguageLabel => L("lblFollowSystemLanguage");
@@ -113,7 +128,12 @@ public partial class AppSettingsViewModel : ViewModelBase
 
     // ----- updates -----
 
-    public bool BetaUpdates { get => S.BetaUpdates; set => Set(value, (s, v) => s.BetaUpdates = v); }
+    /// <summary>The same choice as the beta release channel.</summary>
+    public bool BetaUpdates
+    {
+        get => S.BetaUpdates;
+        set => SelectedReleaseChannel = ReleaseChannels[value ? 1 : 0];
+    }
 
     // ----- advanced -----
 
@@ -132,7 +152,17 @@ public partial class AppSettingsViewModel : ViewModelBase
     {
         if (value is null) return;
         S.ReleaseChannel = value.Value;
+        S.BetaUpdates = value.Value == "beta";
         S.Save();
+        OnPropertyChanged(nameof(BetaUpdates));
+    }
+
+    private void BuildReleaseChannels()
+    {
+        ReleaseChannels.Clear();
+        ReleaseChannels.Add(new NamedOption("stable", L("lblReleaseStable")));
+        ReleaseChannels.Add(new NamedOption("beta", L("lblReleaseBeta")));
+        SelectedReleaseChannel = ReleaseChannels.First(c => c.Value == (S.ReleaseChannel == "beta" || S.BetaUpdates ? "beta" : "stable"));
     }
 
     public string GitHubToken { get => S.GitHubToken; set => Set(value ?? string.Empty, (s, v) => s.GitHubToken = v.Trim()); }
@@ -183,7 +213,11 @@ public partial class AppSettingsViewModel : ViewModelBase
                 return;
             }
             AppSettings.Replace(settings);
+            BuildReleaseChannels();
+            SelectedLanguage = (S.FollowSystemLanguage ? SystemLanguage : null) ?? Languages.FirstOrDefault(l => l.Code == S.Language) ?? SelectedLanguage;
+            RefreshCertificates();
             OnPropertyChanged(string.Empty);
+            Imported?.Invoke(this, EventArgs.Empty);
             BackupStatus = string.Format(L("statusBackupImported"), path);
         }
         catch (Exception ex)

@@ -119,8 +119,9 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
         ContributeRows.Add(new SettingsLinkRow("lblContributeDiscord", "hintContributeDiscord", "TileMedia", "M4 5h16v11H10l-4 4v-4H4z", "https://discord.gg/example"));
         ContributeRows.Add(new SettingsLinkRow("lblContributeDonate", "hintContributeDonate", "Bad", "M12 20C5 15 3 11 3 8.5a4.5 4.5 0 0 1 9-1.5a4.5 4.5 0 0 1 9 1.5C21 11 19 15 12 20z", "https://ko-fi.com/example"));
 
-        foreach (var provider in providers.OrderBy(p => p.SortOrder))
-            AppRows.Add(new SettingsAppRow(() => provider.DisplayName, provider.CreateSettingsViewModel()));
+        var ordered = providers.OrderBy(p => p.SortOrder).ToList();
+        BuildAppRows(ordered);
+        Application.Imported += (_, _) => { PushedPage = null; BuildAppRows(ordered); AppIcons.Refresh(); };
 
         AppIconsRow = new SettingsAppRow(() => AppIcons.LblAppIcons, appIcons);
 
@@ -135,8 +136,18 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
 
     private string L(string key) => _localizationService.GetString(key);
 
+    /// <summary>One row per app with settings; built again after a backup import so each editor shows the imported values.</summary>
+    private void BuildAppRows(System.Collections.Generic.List<IAppSettingsProvider> providers)
+    {
+        foreach (var row in AppRows) (row.Editor as IDisposable)?.Dispose();
+        AppRows.Clear();
+        foreach (var provider in providers)
+            AppRows.Add(new SettingsAppRow(() => provider.DisplayName, provider.CreateSettingsViewModel()));
+    }
+
     partial void OnSelectedPageChanged(Page value)
     {
+        if (value == Page.Installing) Application.RefreshCertificates();
         foreach (var row in MainRows.Concat(MoreRows))
             row.IsSelected = row.Page == value;
     }
