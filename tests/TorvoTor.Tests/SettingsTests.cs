@@ -220,7 +220,7 @@ public class SettingsTests
     {
         var app = new AppContribution { Name = "Für & Dich", Description = "d", Repo = "me/app", Source = "build", Branch = "dev", OutputName = "A.wgt", License = "MIT" };
         var pr = Uri.UnescapeDataString(app.PullRequestUrl);
-        Assert.StartsWith("https://github.com/TorvoTor/tizen-community-packages/new/main/packages?filename=f-r-dich.json&value=", app.PullRequestUrl);
+        Assert.StartsWith("https://github.com/TorvoTor/tizen-community-packages/new/main/packages?filename=fur-dich.json&value=", app.PullRequestUrl);
         Assert.Contains("\"name\": \"Für & Dich\"", pr);
         Assert.Contains("\"branch\": \"dev\"", pr);
         Assert.DoesNotContain("\"url\"", pr);

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -73,7 +75,10 @@ public sealed class AppContribution
 
     private string FileName => Slug(Name) is { Length: > 0 } slug ? slug + ".json" : Slug(Repo.Split('/')[^1]) + ".json";
 
-    private static string Slug(string text) => Regex.Replace(text.Trim().ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+    /// <summary>"Für Dich" -> "fur-dich": accents dropped, other signs to dashes.</summary>
+    private static string Slug(string text) => Regex.Replace(
+        string.Concat(text.Trim().ToLowerInvariant().Normalize(NormalizationForm.FormD).Where(c => char.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)),
+        "[^a-z0-9]+", "-").Trim('-');
 
     /// <summary>GitHub's "new file" page in the catalog repository with the entry filled in.</summary>
     public string PullRequestUrl =>

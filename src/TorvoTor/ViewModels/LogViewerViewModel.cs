@@ -55,7 +55,7 @@ public partial class LogViewerViewModel : ObservableObject
     /// <summary>The folder the logs are kept in.</summary>
     public string Directory => _directory;
 
-    [ObservableProperty] private LogSessionOption? selectedSession;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(SelectedPath))] private LogSessionOption? selectedSession;
     [ObservableProperty] private string? search;
 
     // The levels are a ladder rather than three independent switches: one minimum level,
