@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
@@ -66,10 +69,16 @@ public sealed class AppContribution
         entry["license"] = License.Trim();
         entry["adult"] = Adult;
         if (!string.IsNullOrWhiteSpace(Notes)) entry["notes"] = Notes.Trim();
-        return JsonSerializer.Serialize(entry, new JsonSerializerOptions { WriteIndented = true });
+        // Relaxed escaping: the entry is read by people on GitHub ("Für", "&" stay as typed); URL-escaping follows.
+        return JsonSerializer.Serialize(entry, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
     }
 
-    private string FileName => Regex.Replace(Name.Trim().ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-') + ".json";
+    private string FileName => Slug(Name) is { Length: > 0 } slug ? slug + ".json" : Slug(Repo.Split('/')[^1]) + ".json";
+
+    /// <summary>"Für Dich" -> "fur-dich": accents dropped, other signs to dashes.</summary>
+    private static string Slug(string text) => Regex.Replace(
+        string.Concat(text.Trim().ToLowerInvariant().Normalize(NormalizationForm.FormD).Where(c => char.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)),
+        "[^a-z0-9]+", "-").Trim('-');
 
     /// <summary>GitHub's "new file" page in the catalog repository with the entry filled in.</summary>
     public string PullRequestUrl =>
