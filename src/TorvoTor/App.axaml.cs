@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Microsoft.Extensions.DependencyInjection;
+using TorvoTor.Catalog;
 using TorvoTor.Certificate;
 using TorvoTor.Helpers;
 using TorvoTor.Interfaces;
@@ -33,6 +34,8 @@ public partial class App : Application
         services.AddSingleton<SdbClient>();
         services.AddSingleton<SamsungCertificateService>();
         services.AddSingleton<InstallService>();
+        services.AddSingleton<CatalogService>();
+        services.AddSingleton<UpdateService>();
         services.AddSingleton<AppSettingsViewModel>();
         services.AddSingleton<AppIconsViewModel>();
         services.AddSingleton<SettingsViewModel>();
@@ -49,6 +52,7 @@ public partial class App : Application
     {
         Services = BuildServices();
         Services.GetRequiredService<ILocalizationService>();
+        Services.GetRequiredService<SettingsViewModel>().CheckForUpdatesHandler = Services.GetRequiredService<UpdateService>().CheckAndShowAsync;
         RequestedThemeVariant = AppSettings.Default.DarkMode ? ThemeVariant.Dark : ThemeVariant.Light;
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.MainWindow = CreateMainWindow();

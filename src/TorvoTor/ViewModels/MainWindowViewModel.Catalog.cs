@@ -1,6 +1,14 @@
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using TorvoTor.Catalog;
+using TorvoTor.Interfaces;
+using TorvoTor.Models;
+using TorvoTor.Packaging;
+using TorvoTor.Services;
+using TorvoTor.Views;
 
 namespace TorvoTor.ViewModels;
 
@@ -8,6 +16,13 @@ namespace TorvoTor.ViewModels;
 public partial class MainWindowViewModel
 {
     // ----- catalog -----
+
+    /// <summary>How many rows a group shows until "show all".</summary>
+    public const int GroupPreviewRows = 4;
+
+    private IReadOnlyList<CatalogApp>? _catalog;
+    private Task? _catalogLoad;
+    private readonly HashSet<string> _expandedGroups = new();
 
     public ObservableCollection<CatalogGroup> CatalogGroups { get; } = new();
 
@@ -22,11 +37,103 @@ public partial class MainWindowViewModel
     [ObservableProperty]
     private bool catalogIntegWarn;
 
-    [RelayCommand]
-    private void ShowAll(CatalogGroup? group) { }
+    partial void OnKeywordFilterChanged(string value) => BuildCatalogGroups();
 
     [RelayCommand]
-    private Task OpenRow(CatalogRow? row) => Task.CompletedTask;
+    private void ShowAll(CatalogGroup? group)
+    {
+        if (group is null) return;
+        _expandedGroups.Add(group.Category);
+        BuildCatalogGroups();
+    }
 
-    public Task EnsureReleasesLoadedAsync() => Task.CompletedTask;
+    /// <summary>Opens the app's sheet; when it closes with an asset, installs that on the chosen TV.</summary>
+    [RelayCommand]
+    private async Task OpenRow(CatalogRow? row)
+    {
+        if (row is null) return;
+        var window = new AppDetailWindow(new AppDetailViewModel(row.App, App.Services.GetRequiredService<CatalogService>(), _localization));
+        if (DialogService.Owner is not { } owner || await window.ShowDialog<Asset?>(owner) is not { } asset) return;
+        var dialogs = App.Services.GetRequiredService<IDialogService>();
+        var tv = App.Services.GetRequiredService<TvContext>();
+        if (!tv.HasTv)
+        {
+            await dialogs.ShowErrorAsync(L("errorNoTvChosen"));
+            return;
+        }
+        IsBusy = true;
+        try
+        {
+            var result = await App.Services.GetRequiredService<InstallService>()
+                .InstallAsync(tv.Ip, row.App, asset, new Progress<string>(s => StatusText = s));
+            StatusText = result.Message;
+            if (!result.Success) await dialogs.ShowErrorAsync(result.Message);
+        }
+        finally { IsBusy = false; }
+    }
+
+    /// <summary>Loads the catalog once; later calls do nothing unless loading failed.</summary>
+    public Task EnsureReleasesLoadedAsync()
+    {
+        if (_catalogLoad is null || (_catalogLoad.IsCompleted && _catalog is null))
+            _catalogLoad = LoadCatalogAsync();
+        return _catalogLoad;
+    }
+
+    private async Task LoadCatalogAsync()
+    {
+        IsBusy = true;
+        try
+        {
+            var (apps, complete) = await App.Services.GetRequiredService<CatalogService>().GetCatalogAsync();
+            _catalog = apps;
+            CatalogIntegWarn = !complete;
+            BuildCatalogGroups();
+            Radar2ItemsBuilt = true;
+            _ = App.Services.GetRequiredService<UpdateService>().CheckAtStartAsync();
+        }
+        catch (Exception ex)
+        {
+            Trace.WriteLine($"[Catalog] Couldn't load {Helpers.AppSettings.Default.CatalogUrl}: {ex.Message}");
+            CatalogIntegWarn = true;
+        }
+        finally { IsBusy = false; }
+    }
+
+    private void BuildCatalogGroups()
+    {
+        CatalogGroups.Clear();
+        foreach (var apps in GroupCatalog(_catalog ?? [], KeywordFilter))
+        {
+            var showAll = _expandedGroups.Contains(apps.Key) || !string.IsNullOrWhiteSpace(KeywordFilter);
+            var group = new CatalogGroup
+            {
+                Category = apps.Key,
+                Title = AppCategories.DisplayName(apps.Key, L),
+                CountText = apps.Count().ToString(),
+                HasMore = !showAll && apps.Count() > GroupPreviewRows,
+                MoreLabel = L("lblShowAll"),
+            };
+            foreach (var app in showAll ? apps : apps.Take(GroupPreviewRows))
+                group.Rows.Add(new CatalogRow
+                {
+                    Name = app.Name, Subtitle = app.Description, IsAdult = app.Adult, IsRoot = app.Root, App = app,
+                    TileToken = "Tile" + char.ToUpperInvariant(apps.Key[0]) + apps.Key[1..],
+                });
+            CatalogGroups.Add(group);
+        }
+    }
+
+    /// <summary>The apps whose name or description holds the keyword, by category in the shown order
+    /// (unknown categories count as "other"), each sorted by name.</summary>
+    public static IEnumerable<IGrouping<string, CatalogApp>> GroupCatalog(IEnumerable<CatalogApp> apps, string keyword)
+    {
+        keyword = keyword.Trim();
+        return apps
+            .Where(a => keyword.Length == 0 || a.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase)
+                        || a.Description.Contains(keyword, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase)
+            .GroupBy(a => AppCategories.Ordered.Contains(a.Category) ? a.Category : "other")
+            .OrderBy(g => AppCategories.Ordered.ToList().IndexOf(g.Key));
+    }
 }

@@ -121,6 +121,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>A category of the catalog with its rows.</summary>
     public partial class CatalogGroup : ObservableObject
     {
+        public string Category { get; init; } = string.Empty;
         public string Title { get; init; } = string.Empty;
         public ObservableCollection<CatalogRow> Rows { get; } = new();
         [ObservableProperty] private string countText = string.Empty;
@@ -139,6 +140,7 @@ public partial class MainWindowViewModel : ViewModelBase
         public IBrush TileBrush => DesignTheme.Brush(TileToken);
         public bool IsAdult { get; init; }
         public bool IsRoot { get; init; }
+        public TorvoTor.Catalog.CatalogApp App { get; init; } = new();
     }
 
     /// <summary>The header's dot: the chosen TV found, and connected.</summary>

@@ -31,7 +31,7 @@ public partial class UpdateDialogViewModel : ViewModelBase
     public string OpenReleasePageText => _localization.GetString("UpdateOpenReleasePage");
     public string RemindLaterText => _localization.GetString("UpdateRemindLater");
     public string UpdateHint => _localization.GetString("UpdateHint");
-    public bool CanAutoDownload => true;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(ShowAutoDownloadUnavailable))] private bool canAutoDownload;
     public bool CanStartDownload => !IsDownloading;
     public bool ShowAutoDownloadUnavailable => !CanAutoDownload;
     public bool ShowUpdateHint => true;
@@ -41,6 +41,7 @@ public partial class UpdateDialogViewModel : ViewModelBase
         CurrentVersion = info.CurrentVersion;
         NewVersion = info.LatestVersion;
         ReleaseNotes = info.ReleaseNotes;
+        CanAutoDownload = info.DownloadUrl is not null;
     }
 
     public void UpdateDownloadProgress(int progress, string status)
