@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Microsoft.Extensions.DependencyInjection;
+using TorvoTor.Catalog;
 using TorvoTor.Certificate;
 using TorvoTor.Helpers;
 using TorvoTor.Interfaces;
@@ -35,6 +36,8 @@ public partial class App : Application
         services.AddSingleton<Remote.SamsungRemoteClient>();
         services.AddSingleton<SamsungCertificateService>();
         services.AddSingleton<InstallService>();
+        services.AddSingleton<CatalogService>();
+        services.AddSingleton<UpdateService>();
         services.AddSingleton<AppSettingsViewModel>();
         services.AddSingleton<IAppSettingsProvider, TizenTubeSettingsProvider>();
         services.AddSingleton<IAppSettingsProvider, JellyfinSettingsProvider>();
@@ -56,6 +59,7 @@ public partial class App : Application
         Services = BuildServices();
         Services.GetRequiredService<ILocalizationService>();
         Services.GetRequiredService<SettingsViewModel>().PrepareCertificateHandler = () => Services.GetRequiredService<SamsungCertificateService>().PrepareAsync(Services.GetRequiredService<TvContext>().Ip);
+        Services.GetRequiredService<SettingsViewModel>().CheckForUpdatesHandler = Services.GetRequiredService<UpdateService>().CheckAndShowAsync;
         RequestedThemeVariant = AppSettings.Default.DarkMode ? ThemeVariant.Dark : ThemeVariant.Light;
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.MainWindow = CreateMainWindow();
