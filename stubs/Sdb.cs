@@ -8,6 +8,7 @@
 //   sdb -s S shell 0 vd_applist       app_tizen_id, app_title, app_version, app_is_system, app_running
 //                                     ("KEY = VALUE") per app, "====" between apps, "applist end"
 //   sdb -s S install PATH.wgt         ... install completed | install failed[118, -12], reason: Invalid package|Signature invalid
+//                                     | install failed[118, -5], reason: Author certificate not match (installed by another author)
 //   sdb -s S uninstall ID             uninstall completed | uninstall failed[1, -1], reason: ...
 //   sdb -s S shell 0 was_execute ID   result: launched
 //   sdb -s S shell 0 was_kill ID      result: killed
@@ -112,6 +113,7 @@ internal static class Sdb {
         var bytes = Convert.FromBase64String(file ?? "");
         string? id = null, package = null, name = null, version = null;
         var signed = false;
+        string? author = null;
         try {
             using var zip = new ZipArchive(new MemoryStream(bytes));
             var config = XDocument.Load(zip.GetEntry("config.xml")!.Open()).Root!;
@@ -121,6 +123,7 @@ internal static class Sdb {
             name = (string?)config.Element(w + "name") ?? id;
             version = (string?)config.Attribute("version") ?? "1.0.0";
             signed = zip.GetEntry("author-signature.xml") != null && zip.GetEntry("signature1.xml") != null;
+            author = Author(zip);
         } catch (Exception) {
             // not a zip, or no config.xml
         }
@@ -129,6 +132,9 @@ internal static class Sdb {
         }
         if (!signed) {
             return (1, head + "install failed[118, -12], reason: Signature invalid\n");
+        }
+        if (tv.Find(id) is { File: { } old } && File.Exists(old) && Author(new ZipArchive(new MemoryStream(File.ReadAllBytes(old)))) != author) {
+            return (1, head + "install failed[118, -5], reason: Author certificate not match\n");
         }
         await tv.StopDebugAsync(id);
         Directory.CreateDirectory(tv.PackageDir);
@@ -144,4 +150,8 @@ internal static class Sdb {
             string.Concat(new[] { 25, 50, 75, 100 }.Select(p => $"{cb} key[install_percent] val[{p}]\n")) +
             $"{cb} key[end] val[ok]\nspend time for pkgcmd is {Random.Shared.Next(900, 2500)}ms\ninstall completed\n");
     }
+
+    // The author's certificate: the first X509Certificate of author-signature.xml.
+    private static string? Author(ZipArchive zip) => zip.GetEntry("author-signature.xml") is { } entry
+        ? XDocument.Load(entry.Open()).Descendants().FirstOrDefault(e => e.Name.LocalName == "X509Certificate")?.Value : null;
 }

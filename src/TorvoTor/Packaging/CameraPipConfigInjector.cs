@@ -5,7 +5,7 @@ using TorvoTor.Models;
 namespace TorvoTor.Packaging;
 
 /// <summary>The Camera PiP settings as JSON: kept in the settings and put into the app's package.</summary>
-public static class CameraPipConfigInjector
+public static partial class CameraPipConfigInjector
 {
     public const int MaxCameras = 4;
 
