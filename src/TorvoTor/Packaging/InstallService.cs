@@ -172,7 +172,7 @@ public sealed class InstallService
             var own = WidgetSigner.Load(path, settings.OwnCertificatePassword);
             return (own, own);
         }
-        if (!SamsungCertificateService.HasCertificates && !await Dispatcher.UIThread.InvokeAsync(() => _certificates.PrepareAsync(tvIp)))
+        if ((settings.ForceSamsungLogin || !SamsungCertificateService.HasCertificates) && !await Dispatcher.UIThread.InvokeAsync(() => _certificates.PrepareAsync(tvIp)))
             return null;
         return (WidgetSigner.Load(SamsungCertificateService.AuthorPath, SamsungCertificateService.Password),
             WidgetSigner.Load(SamsungCertificateService.DistributorPath, SamsungCertificateService.Password));
