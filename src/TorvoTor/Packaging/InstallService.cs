@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Avalonia.Threading;
@@ -22,27 +21,25 @@ public sealed record InstallResult(bool Success, string Message, string? AppId =
 public sealed class InstallService
 {
     private static readonly HttpClient Http = CreateHttp();
-    private static readonly JsonSerializerOptions GitHubJson = new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private readonly SdbClient _sdb;
     private readonly SamsungCertificateService _certificates;
     private readonly ILocalizationService _localization;
+    private readonly CatalogService _catalog;
     private Task<Dictionary<string, CatalogRelease>>? _releases;
 
-    public InstallService(SdbClient sdb, SamsungCertificateService certificates, ILocalizationService localization)
+    public InstallService(SdbClient sdb, SamsungCertificateService certificates, ILocalizationService localization, CatalogService catalog)
     {
         _sdb = sdb;
         _certificates = certificates;
         _localization = localization;
+        _catalog = catalog;
     }
 
     /// <summary>The window an install's dialogs belong to; the main window when not set.</summary>
     public Avalonia.Controls.Window? DialogOwner { get; set; }
 
     private sealed record CatalogRelease(CatalogApp App, Asset Asset, string Version);
-    private sealed record CatalogFile(List<CatalogApp> Packages);
-    private sealed record GitHubRelease(bool Draft, bool Prerelease, List<GitHubAsset> Assets);
-    private sealed record GitHubAsset(string Name, string BrowserDownloadUrl, long Size);
 
     public async Task<InstallResult> InstallAsync(string tvIp, CatalogApp app, Asset asset, IProgress<string>? progress = null)
     {
@@ -172,7 +169,7 @@ public sealed class InstallService
             var own = WidgetSigner.Load(path, settings.OwnCertificatePassword);
             return (own, own);
         }
-        if ((settings.ForceSamsungLogin || !SamsungCertificateService.HasCertificates) && !await Dispatcher.UIThread.InvokeAsync(() => _certificates.PrepareAsync(tvIp)))
+        if (!await Dispatcher.UIThread.InvokeAsync(() => _certificates.EnsureAsync(tvIp)))
             return null;
         return (WidgetSigner.Load(SamsungCertificateService.AuthorPath, SamsungCertificateService.Password),
             WidgetSigner.Load(SamsungCertificateService.DistributorPath, SamsungCertificateService.Password));
@@ -226,24 +223,19 @@ public sealed class InstallService
     }
 
     /// <summary>Each catalog app's newest release by the app id its package's config.xml names.</summary>
-    private static async Task<Dictionary<string, CatalogRelease>> LoadReleasesAsync()
+    private async Task<Dictionary<string, CatalogRelease>> LoadReleasesAsync()
     {
-        var settings = AppSettings.Default;
-        using var response = await Http.SendAsync(Get(settings.CatalogUrl));
-        var catalog = await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<CatalogFile>(GitHubJson);
-        var found = await Task.WhenAll((catalog?.Packages ?? new()).Where(a => a.Source == "release" && a.Repo.Length > 0).Select(async app =>
+        var (apps, _) = await _catalog.GetCatalogAsync();
+        var found = await Task.WhenAll(apps.Where(a => a.Source == "release" && a.Repo.Length > 0).Select(async app =>
         {
             try
             {
-                using var answer = await Http.SendAsync(Get($"{settings.GitHubApiUrl}/repos/{app.Repo}/releases"));
-                var releases = await answer.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<List<GitHubRelease>>(GitHubJson);
-                var asset = releases?.Where(r => !r.Draft && !r.Prerelease)
+                var asset = (await _catalog.GetReleasesAsync(app.Repo)).Where(r => !r.Prerelease)
                     .Select(r => r.Assets.FirstOrDefault(a => a.Name.Equals(app.OutputName, StringComparison.OrdinalIgnoreCase)))
                     .FirstOrDefault(a => a != null);
                 if (asset == null) return null;
-                var package = WidgetPackage.Read(await DownloadAsync(asset.BrowserDownloadUrl));
-                return ((string Id, CatalogRelease Release)?)(package.AppId,
-                    new CatalogRelease(app, new Asset(asset.Name, asset.BrowserDownloadUrl, asset.Size), package.Version));
+                var package = WidgetPackage.Read(await DownloadAsync(asset.DownloadUrl));
+                return ((string Id, CatalogRelease Release)?)(package.AppId, new CatalogRelease(app, asset, package.Version));
             }
             catch (Exception ex)
             {
