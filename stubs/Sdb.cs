@@ -152,6 +152,12 @@ internal static class Sdb {
     }
 
     // The author's certificate: the first X509Certificate of author-signature.xml.
-    private static string? Author(ZipArchive zip) => zip.GetEntry("author-signature.xml") is { } entry
-        ? XDocument.Load(entry.Open()).Descendants().FirstOrDefault(e => e.Name.LocalName == "X509Certificate")?.Value : null;
+    private static string? Author(ZipArchive zip) {
+        try {
+            return zip.GetEntry("author-signature.xml") is { } entry
+                ? XDocument.Load(entry.Open()).Descendants().FirstOrDefault(e => e.Name.LocalName == "X509Certificate")?.Value : null;
+        } catch (System.Xml.XmlException) {
+            return null;
+        }
+    }
 }

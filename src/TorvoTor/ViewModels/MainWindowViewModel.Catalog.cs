@@ -68,6 +68,7 @@ public partial class MainWindowViewModel
                 .InstallAsync(tv.Ip, row.App, asset, new Progress<string>(s => StatusText = s));
             StatusText = result.Message;
             if (!result.Success) await dialogs.ShowErrorAsync(result.Message);
+            else await InstalledAppsVm.LoadCommand.ExecuteAsync(null);
         }
         finally { IsBusy = false; }
     }
