@@ -9,7 +9,7 @@ namespace TorvoTor.Catalog;
 
 /// <summary>One app of the community catalog, in the catalog's grammar (snake_case JSON keys). The
 /// contribute form fills one and hands it to GitHub as a pull request (a new file) or an issue.</summary>
-public sealed class AppContribution
+public class AppContribution
 {
     public const string CatalogRepo = "TorvoTor/tizen-community-packages";
 

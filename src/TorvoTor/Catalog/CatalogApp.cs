@@ -5,20 +5,8 @@ namespace TorvoTor.Catalog;
 
 /// <summary>One app of the community catalog as the catalog file lists it: the contribution's fields
 /// (see <see cref="AppContribution"/>) and what the catalog adds to them.</summary>
-public sealed class CatalogApp
+public sealed class CatalogApp : AppContribution
 {
-    [JsonPropertyName("name")] public string Name { get; set; } = "";
-    [JsonPropertyName("description")] public string Description { get; set; } = "";
-    [JsonPropertyName("category")] public string Category { get; set; } = "other";
-    [JsonPropertyName("repo")] public string Repo { get; set; } = "";
-    [JsonPropertyName("source")] public string Source { get; set; } = "release";
-    [JsonPropertyName("branch")] public string Branch { get; set; } = "";
-    [JsonPropertyName("url")] public string Url { get; set; } = "";
-    [JsonPropertyName("project_path")] public string ProjectPath { get; set; } = "";
-    [JsonPropertyName("output_name")] public string OutputName { get; set; } = "";
-    [JsonPropertyName("license")] public string License { get; set; } = "";
-    [JsonPropertyName("adult")] public bool Adult { get; set; }
-    [JsonPropertyName("notes")] public string Notes { get; set; } = "";
     [JsonPropertyName("root")] public bool Root { get; set; }
     [JsonPropertyName("developer")] public string Developer { get; set; } = "";
     [JsonPropertyName("screenshot")] public string Screenshot { get; set; } = "";
