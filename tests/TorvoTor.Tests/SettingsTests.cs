@@ -98,6 +98,7 @@ public class SettingsTests
         try
         {
             Assert.True(Shows(window, "Eigenen Server verwenden") && Shows(window, "App-Anpassung") && vm.LblPerApp == "Pro App");
+            Assert.Equal("Basis", App.Services.GetRequiredService<MainWindowViewModel>().LicenseLabel);
             Assert.Equal("de", AppSettings.Load().Language);
         }
         finally

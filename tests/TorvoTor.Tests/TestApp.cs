@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using TorvoTor.Tests;
 
@@ -16,5 +17,24 @@ public static class TestApp
     [ModuleInitializer]
     internal static void UseTempDataFolder() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    /// <summary>The desktop lifetime: no main window but while a test sets one.</summary>
+    public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new();
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>The App with the tests' desktop lifetime; the main window the App makes at its start is not shown here.</summary>
+public class HeadlessApp : App
+{
+    public override void RegisterServices()
+    {
+        ApplicationLifetime = TestApp.Lifetime;
+        base.RegisterServices();
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        base.OnFrameworkInitializationCompleted();
+        TestApp.Lifetime.MainWindow = null;
+    }
 }

@@ -53,29 +53,6 @@ public class TvTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J5_guide_turns_ready_when_developer_mode_is_switched_on_and_continues_with_true()
-    {
-        var tv = standIns.Host.Tvs[1];
-        var vm = new DevModeGuideViewModel(StandInsFixture.Tv2, await TvApi.GetInfoAsync(StandInsFixture.Tv2));
-        try
-        {
-            Assert.False(vm.IsReady);
-            Assert.Equal("127.0.0.1", vm.Steps.Single(s => s.IsCurrent).Command);
-            await tv.SetDeveloperModeAsync(true, vm.LocalIp);
-            await vm.CheckAsync(silent: false);
-            Assert.True(vm.IsReady);
-            bool? finished = null;
-            vm.Finished += ok => finished = ok;
-            await vm.PrimaryCommand.ExecuteAsync(null);
-            Assert.True(finished);
-        }
-        finally
-        {
-            await tv.SetDeveloperModeAsync(false, "");
-        }
-    }
-
-    [AvaloniaFact]
     public async Task J21_pro_is_refused_by_the_licence_server_and_basic_stays()
     {
         var vm = App.Services.GetRequiredService<MainWindowViewModel>();
@@ -119,5 +96,51 @@ public class TvTests(StandInsFixture standIns)
         Assert.Equal(254, hosts.Count);
         Assert.Equal("127.0.0.1", hosts[0]);
         Assert.Equal("127.0.0.254", hosts[^1]);
+    }
+}
+
+/// <summary>Tests that set the main window, which the others must not see: they run alone.</summary>
+[CollectionDefinition(DisableParallelization = true)]
+public class MainWindowOwner;
+
+[Collection(typeof(MainWindowOwner))]
+public class DevModeGuideTests(StandInsFixture standIns)
+{
+    [AvaloniaFact]
+    public async Task J5_guide_cancel_keeps_the_chosen_tv_and_ready_continues_with_true()
+    {
+        var tv = standIns.Host.Tvs[1];
+        var main = App.Services.GetRequiredService<MainWindowViewModel>();
+        var owner = new Window();
+        owner.Show();
+        TestApp.Lifetime.MainWindow = owner;
+        var chosen = AppSettings.Default.TvIp;
+        try
+        {
+            var select = main.SelectTvAsync(new NetworkDevice(StandInsFixture.Tv2));
+            for (var i = 0; i < 300 && owner.OwnedWindows.Count == 0; i++) await Task.Delay(20);
+            var guide = (DevModeGuideViewModel)owner.OwnedWindows.OfType<DevModeGuideWindow>().Single().DataContext!;
+            guide.SecondaryCommand.Execute(null);
+            await select;
+            Assert.Equal(chosen, AppSettings.Default.TvIp);
+            Assert.False(main.IsBusy);
+
+            var vm = new DevModeGuideViewModel(StandInsFixture.Tv2, await TvApi.GetInfoAsync(StandInsFixture.Tv2));
+            Assert.False(vm.IsReady);
+            Assert.Equal("127.0.0.1", vm.Steps.Single(s => s.IsCurrent).Command);
+            await tv.SetDeveloperModeAsync(true, vm.LocalIp);
+            await vm.CheckAsync(silent: false);
+            Assert.True(vm.IsReady);
+            bool? finished = null;
+            vm.Finished += ok => finished = ok;
+            await vm.PrimaryCommand.ExecuteAsync(null);
+            Assert.True(finished);
+        }
+        finally
+        {
+            TestApp.Lifetime.MainWindow = null;
+            owner.Close();
+            await tv.SetDeveloperModeAsync(false, "");
+        }
     }
 }

@@ -75,7 +75,11 @@ public partial class MainWindowViewModel
         if (openGuide && info is not null && !DevModeGuideViewModel.IsReadyFor(info, TvApi.LocalAddressToward(ip))
             && DialogService.Owner is { } owner)
         {
-            await new DevModeGuideWindow(new DevModeGuideViewModel(ip, info)).ShowDialog<bool>(owner);
+            if (!await new DevModeGuideWindow(new DevModeGuideViewModel(ip, info)).ShowDialog<bool>(owner))
+            {
+                (StatusText, IsBusy) = (string.Empty, false);
+                return;
+            }
             info = await TvApi.GetInfoAsync(ip) ?? info;
         }
         var debugOpen = await TvApi.IsPortOpenAsync(ip, SdbClient.Port);
@@ -139,8 +143,11 @@ public partial class MainWindowViewModel
     private void ResetBasicMode()
     {
         IsProMode = IsUltimateMode = false;
-        LicenseLabel = "Basic";
+        ShowModeLabel();
     }
+
+    /// <summary>The header's mode label, in the current language.</summary>
+    private void ShowModeLabel() => LicenseLabel = L(IsUltimateMode ? "lblModeUltimate" : IsProMode ? "lblModePro" : "lblModeBasic");
 
     /// <summary>Asks the licence server for a plan; the mode changes only when it says yes.</summary>
     public virtual async Task AskLicenseAsync(string plan = "pro")
@@ -155,7 +162,7 @@ public partial class MainWindowViewModel
             {
                 IsUltimateMode = plan == "ultimate";
                 IsProMode = true;
-                LicenseLabel = L(IsUltimateMode ? "lblModeUltimate" : "lblModePro");
+                ShowModeLabel();
                 StatusText = LicenseLabel;
             }
             else

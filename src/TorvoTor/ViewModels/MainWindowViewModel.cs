@@ -21,6 +21,8 @@ public partial class MainWindowViewModel : ViewModelBase
         SettingsVm = settings;
         RemoteVm = remote;
         InstalledAppsVm = installedApps;
+        ShowModeLabel();
+        localization.LanguageChanged += (_, _) => ShowModeLabel();
     }
 
     private string L(string key) => _localization.GetString(key);
@@ -82,7 +84,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private bool trialNow;
 
     [ObservableProperty]
-    private string licenseLabel = "Basic";
+    private string licenseLabel = string.Empty;
 
     public bool LicenseIsUltimate => IsUltimateMode;
 
