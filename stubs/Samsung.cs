@@ -17,6 +17,11 @@ internal static class Samsung {
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         var ca = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(20));
 
+        // The account page (AccountEmailWindow opens it): the stand-in account and its e-mail address.
+        app.MapGet("/samsung", () => Results.Content("<!DOCTYPE html><meta charset=\"utf-8\"><title>Samsung account (stand-in)</title>"
+            + "<h1>Samsung account</h1><p>Account: standin-user-1</p><p>E-mail address: "
+            + (options.NoEmail ? "none (start the stand-ins without --no-email to give it one)" : "tester@example.com") + "</p>", "text/html"));
+
         // The sign-in page sends the browser straight back to the program's callback.
         app.MapGet("/samsung/signin", (string? redirect_uri, string? state) => {
             if (redirect_uri == null) {

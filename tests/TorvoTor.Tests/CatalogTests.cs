@@ -92,10 +92,12 @@ public class CatalogTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J20_update_check_shows_the_dialog_and_downloads_the_update()
+    public async Task J20_update_check_shows_the_dialog_downloads_the_update_and_hands_it_on()
     {
         var settings = App.Services.GetRequiredService<SettingsViewModel>();
         var updates = App.Services.GetRequiredService<UpdateService>();
+        string? opened = null;
+        UpdateService.OpenFile = file => opened = file;
         var check = settings.CheckForUpdatesCommand.ExecuteAsync(null);
         await Until(() => updates.OpenDialog is not null);
         var dialog = updates.OpenDialog!.ViewModel;
@@ -107,6 +109,7 @@ public class CatalogTests(StandInsFixture standIns)
         await check;
         var path = Path.Combine(AppSettings.DataFolder, "updates", "TorvoTor-9.0.0-linux-x64.zip");
         Assert.True(File.Exists(path));
+        Assert.Equal(path, opened);
         Assert.Contains(path, settings.UpdateStatus);
         Assert.Null(updates.OpenDialog);
     }

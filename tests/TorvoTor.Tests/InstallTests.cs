@@ -11,6 +11,8 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using TorvoTor.Catalog;
+using TorvoTor.Certificate;
+using TorvoTor.Extensions;
 using TorvoTor.Helpers;
 using TorvoTor.Models;
 using TorvoTor.Packaging;
@@ -131,6 +133,17 @@ public class InstallTests(StandInsFixture standIns)
         if (!installed) Assert.Contains("Author certificate not match", result.Message);
     }
 
+    [AvaloniaFact]
+    public async Task Own_certificate_with_a_wrong_password_fails_with_its_reason()
+    {
+        UseOwnCertificate("own-password");
+        AppSettings.Default.OwnCertificatePassword = "wrong";
+        var result = await App.Services.GetRequiredService<InstallService>().InstallAsync(StandInsFixture.Tv1,
+            new CatalogApp { Name = "Hello TV" }, new Asset("HelloTv.wgt", Download + "hello-tv/v1.0.0/HelloTv.wgt", 0));
+        Assert.False(result.Success);
+        Assert.Contains("password", result.Message);
+    }
+
     [Theory]
     [InlineData(true, "", UserSettingsStore.Missing)]
     [InlineData(true, "short", UserSettingsStore.Invalid)]
@@ -215,5 +228,30 @@ public class InstallTests(StandInsFixture standIns)
             CameraPipConfigJson = "{\"cameras\":[{\"name\":\"Door\",\"videoUrl\":\"rtsp://door\"}],\"mosaicStyle\":\"overlay\"}",
             AppIconPath = icon
         };
+    }
+}
+
+[Collection(typeof(RunsAlone))]
+public class SamsungInstallTests
+{
+    [AvaloniaFact]
+    public async Task Cancelling_the_samsung_sign_in_cancels_the_install()
+    {
+        var settings = AppSettings.Default;
+        (settings.CertificateType, settings.ForceSamsungLogin) = ("samsung", true);
+        var certificates = App.Services.GetRequiredService<SamsungCertificateService>();
+        try
+        {
+            var install = App.Services.GetRequiredService<InstallService>().InstallAsync(StandInsFixture.Tv1, new CatalogApp { Name = "Hello TV" },
+                new Asset("HelloTv.wgt", StandInsFixture.Services + "/github/download/community/hello-tv/v1.0.0/HelloTv.wgt", 0));
+            for (var i = 0; i < 500 && certificates.Window is null; i++) await Task.Delay(20);
+            certificates.Window!.Close();
+            var result = await install;
+            Assert.Equal("installCancelled".Localized(), result.Message);
+        }
+        finally
+        {
+            (settings.CertificateType, settings.ForceSamsungLogin) = ("own", false);
+        }
     }
 }

@@ -46,9 +46,11 @@ public class SettingsTests
         app.DeletePrevious = true;
         app.KeepWgtFile = true;
         app.LaunchOnInstall = false;
+        app.OwnCertificatePassword = "p12 secret";
 
         var read = AppSettings.Load();
-        Assert.Equal(("own", p12, true, true, false), (read.CertificateType, read.OwnCertificatePath, read.DeletePrevious, read.KeepWgtFile, read.LaunchOnInstall));
+        Assert.Equal(("own", p12, "p12 secret", true, true, false), (read.CertificateType, read.OwnCertificatePath,
+            read.OwnCertificatePassword, read.DeletePrevious, read.KeepWgtFile, read.LaunchOnInstall));
     }
 
     [AvaloniaFact]

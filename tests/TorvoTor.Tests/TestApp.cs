@@ -23,6 +23,10 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
+/// <summary>Tests that change what the others share (the main window, the certificate type): they run alone.</summary>
+[CollectionDefinition(DisableParallelization = true)]
+public class RunsAlone;
+
 /// <summary>The App with the tests' desktop lifetime; the main window the App makes at its start is not shown here.</summary>
 public class HeadlessApp : App
 {

@@ -99,11 +99,7 @@ public class TvTests(StandInsFixture standIns)
     }
 }
 
-/// <summary>Tests that set the main window, which the others must not see: they run alone.</summary>
-[CollectionDefinition(DisableParallelization = true)]
-public class MainWindowOwner;
-
-[Collection(typeof(MainWindowOwner))]
+[Collection(typeof(RunsAlone))]
 public class DevModeGuideTests(StandInsFixture standIns)
 {
     [AvaloniaFact]

@@ -48,6 +48,9 @@ public sealed class SamsungCertificateService
     public static Action<string> OpenBrowser { get; set; } =
         url => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
+    /// <summary>The last run was ended by the user (Cancel in the certificate or the wait window).</summary>
+    public bool Cancelled { get; private set; }
+
     /// <summary>The certificate window while the flow shows it.</summary>
     public CertificateWindow? Window { get; private set; }
 
@@ -77,6 +80,7 @@ public sealed class SamsungCertificateService
 
     private async Task<bool> RunAsync(string tvIp, bool whenNeeded)
     {
+        Cancelled = false;
         var read = await _sdb.RunAsync(tvIp, "shell", "0", "getduid");
         var duid = read.Ok ? read.Output.Trim() : string.Empty;
         if (whenNeeded && duid.Length > 0 && !AppSettings.Default.ForceSamsungLogin && WillDo(duid)) return true;
@@ -100,9 +104,9 @@ public sealed class SamsungCertificateService
                 sheet.Fail(read.Output);
                 return false;
             }
-            if (!await sheet.SignInChosen) return false;
+            if (!await sheet.SignInChosen) return UserCancelled();
             var account = await SignInAsync(cancelled.Task);
-            if (account is null) return false;
+            if (account is null) return UserCancelled();
             if (string.IsNullOrEmpty(account["email"]))
             {
                 Trace.TraceWarning("[Cert] The Samsung account has no e-mail address");
@@ -128,7 +132,7 @@ public sealed class SamsungCertificateService
                 if (!waited)
                 {
                     await sheet.CloseAsync();
-                    return false;
+                    return UserCancelled();
                 }
             }
 
@@ -149,6 +153,12 @@ public sealed class SamsungCertificateService
         {
             Window = null;
         }
+    }
+
+    private bool UserCancelled()
+    {
+        Cancelled = true;
+        return false;
     }
 
     /// <summary>Opens the sign-in page with a local callback and waits for it; the callback's query

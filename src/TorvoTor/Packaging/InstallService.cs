@@ -92,6 +92,10 @@ public sealed class InstallService
             }
             return Done(new(true, string.Format(Text("installDone"), app.Name), appId));
         }
+        catch (OperationCanceledException ex) when (ex is not TaskCanceledException)
+        {
+            return Done(new(false, ex.Message, appId));
+        }
         catch (Exception ex)
         {
             return Done(new(false, string.Format(Text("installFailed"), ex.Message), appId));
@@ -159,7 +163,8 @@ public sealed class InstallService
         return values;
     }
 
-    /// <summary>Author and distributor certificates as the Installing settings choose them; null when there are none.</summary>
+    /// <summary>Author and distributor certificates as the Installing settings choose them; null when there are none,
+    /// and <see cref="OperationCanceledException"/> when the user cancels the Samsung sign-in.</summary>
     private async Task<(X509Certificate2Collection, X509Certificate2Collection)?> CertificatesAsync(string tvIp, AppSettings settings)
     {
         if (settings.CertificateType == "own" || settings.CertificateType == "automatic" && settings.OwnCertificatePath.Length > 0)
@@ -170,7 +175,7 @@ public sealed class InstallService
             return (own, own);
         }
         if (!await Dispatcher.UIThread.InvokeAsync(() => _certificates.EnsureAsync(tvIp)))
-            return null;
+            return _certificates.Cancelled ? throw new OperationCanceledException(Text("installCancelled")) : null;
         return (WidgetSigner.Load(SamsungCertificateService.AuthorPath, SamsungCertificateService.Password),
             WidgetSigner.Load(SamsungCertificateService.DistributorPath, SamsungCertificateService.Password));
     }

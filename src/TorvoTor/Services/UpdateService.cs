@@ -10,7 +10,7 @@ using TorvoTor.Views;
 namespace TorvoTor.Services;
 
 /// <summary>The update check: this version against the newest release of TorvoTor on GitHub (pre-releases
-/// only with beta updates on), the update dialog, the release page and the download into the data folder.</summary>
+/// only with beta updates on), the update dialog, the release page, and the download into the data folder, handed to the system to install.</summary>
 public sealed class UpdateService
 {
     public const string Repo = "TorvoTor/TorvoTor";
@@ -26,6 +26,10 @@ public sealed class UpdateService
         _localization = localization;
         _settings = settings;
     }
+
+    /// <summary>Hands the downloaded update to the system to open (its installer); replaceable.</summary>
+    public static Action<string> OpenFile { get; set; } =
+        path => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 
     /// <summary>The update dialog on screen, if any.</summary>
     public UpdateDialog? OpenDialog { get; private set; }
@@ -119,6 +123,13 @@ public sealed class UpdateService
                     var path = await DownloadAsync(result.DownloadUrl,
                         percent => progress.UpdateProgress(percent, F("UpdateDownloading", result.LatestVersion)));
                     Trace.WriteLine($"[Update] Saved {path}");
+                    try { OpenFile(path); }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine($"[Update] Couldn't open {path}: {ex.Message}");
+                        return string.Format(_localization.GetString("UpdateOpenFailed"), path, ex.Message);
+                    }
+                    DialogService.Owner?.Close();
                     return F("UpdateDownloaded", path);
                 }
                 catch (Exception ex)

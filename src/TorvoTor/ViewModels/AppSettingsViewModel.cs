@@ -120,6 +120,7 @@ public partial class AppSettingsViewModel : ViewModelBase
         OnPropertyChanged(nameof(SelectedCertificate));
     }
 
+    public string OwnCertificatePassword { get => S.OwnCertificatePassword; set => Set(value ?? string.Empty, (s, v) => s.OwnCertificatePassword = v); }
     public bool ForceSamsungLogin { get => S.ForceSamsungLogin; set => Set(value, (s, v) => s.ForceSamsungLogin = v); }
     public bool DeletePrevious { get => S.DeletePrevious; set => Set(value, (s, v) => s.DeletePrevious = v); }
     public bool TryOverwrite { get => S.TryOverwrite; set => Set(value, (s, v) => s.TryOverwrite = v); }

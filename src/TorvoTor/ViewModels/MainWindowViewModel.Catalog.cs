@@ -64,9 +64,10 @@ public partial class MainWindowViewModel
         IsBusy = true;
         try
         {
+            var ended = false;
             var result = await App.Services.GetRequiredService<InstallService>()
-                .InstallAsync(tv.Ip, row.App, asset, new Progress<string>(s => StatusText = s));
-            StatusText = result.Message;
+                .InstallAsync(tv.Ip, row.App, asset, new Progress<string>(s => { if (!ended) StatusText = s; }));
+            (ended, StatusText) = (true, result.Message);
             if (!result.Success) await dialogs.ShowErrorAsync(result.Message);
             else await InstalledAppsVm.LoadCommand.ExecuteAsync(null);
         }

@@ -22,7 +22,11 @@ public partial class MainWindowViewModel : ViewModelBase
         RemoteVm = remote;
         InstalledAppsVm = installedApps;
         ShowModeLabel();
-        localization.LanguageChanged += (_, _) => ShowModeLabel();
+        localization.LanguageChanged += (_, _) =>
+        {
+            ShowModeLabel();
+            ShowTv();
+        };
     }
 
     private string L(string key) => _localization.GetString(key);
