@@ -10,7 +10,8 @@ using TorvoTor.Views;
 namespace TorvoTor.Services;
 
 /// <summary>The update check: this version against the newest release of TorvoTor on GitHub (pre-releases
-/// only with beta updates on), the update dialog, the release page, and the download into the data folder, handed to the system to install.</summary>
+/// only with beta updates on), the update dialog, the release page, and the download into the data folder,
+/// handed to the system to install.</summary>
 public sealed class UpdateService
 {
     public const string Repo = "TorvoTor/TorvoTor";
