@@ -60,9 +60,18 @@ public class DebugConsoleTests(StandInsFixture standIns)
         vm.ClearLogCommand.Execute(null);
         Assert.False(vm.HasRows);
 
+        var target = vm.SelectedTarget;
         window.Close();
         await Until(() => vm.IsDetached && !vm.ServiceLogActive && !window.IsVisible);
         Assert.Equal("Detached", vm.AttachmentState);
+
+        // Another target chosen while the first is still connecting: one connection stays, the output comes once.
+        var again = new DebugConsoleViewModel(Tv, App1, port);
+        foreach (var chosen in new[] { target, null, target }) again.SelectedTarget = chosen;
+        await Until(() => again.IsAttached);
+        await Task.Delay(500);
+        Assert.Single(again.Rows, r => r.Body == $"App {App1} started");
+        await again.DetachAsync();
         await sdb.RunAsync(Tv, "shell", "0", "was_kill", App1);
     }
 

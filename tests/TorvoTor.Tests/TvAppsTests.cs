@@ -64,6 +64,12 @@ public class TvAppsTests(StandInsFixture standIns)
         string[] expected = ["KEY_UP", "KEY_5", "KEY_VOLUP", "KEY_PLAY", "KEY_7", "KEY_PAUSE"];
         await Until(() => keys.Count >= expected.Length);
         Assert.Equal(expected, keys.ToArray());
+
+        // The TV changes while the remote is still connecting to the one before: it ends on the TV chosen last.
+        tv.Device = new NetworkDevice(Tv2);
+        tv.Device = new NetworkDevice(Tv1);
+        await vm.ConnectCommand.ExecuteAsync(null);
+        Assert.Equal((true, Tv1), (vm.IsConnected, Get<SamsungRemoteClient>().Ip));
     }
 
     [AvaloniaFact]

@@ -47,10 +47,14 @@ public sealed class DevToolsClient : IAsyncDisposable
         var reply = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         _pending[id] = reply;
         var bytes = JsonSerializer.SerializeToUtf8Bytes(new { id, method, @params = parameters ?? new { } });
-        await _sendGate.WaitAsync();
-        try { await _ws.SendAsync(bytes, WebSocketMessageType.Text, true, _stop.Token); }
-        finally { _sendGate.Release(); }
-        return await reply.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        try
+        {
+            await _sendGate.WaitAsync();
+            try { await _ws.SendAsync(bytes, WebSocketMessageType.Text, true, _stop.Token); }
+            finally { _sendGate.Release(); }
+            return await reply.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        }
+        finally { _pending.TryRemove(id, out _); }
     }
 
     private async Task ReceiveAsync()

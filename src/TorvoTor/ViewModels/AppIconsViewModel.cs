@@ -12,6 +12,7 @@ public partial class AppIconsViewModel : ViewModelBase
     private static readonly byte[] PngSignature = [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A];
     private readonly ILocalizationService _localization;
     private readonly IDialogService _dialogs;
+    private Bitmap? _preview;
 
     public AppIconsViewModel(ILocalizationService localization, IDialogService dialogs)
     {
@@ -32,7 +33,7 @@ public partial class AppIconsViewModel : ViewModelBase
     {
         get
         {
-            try { return HasIcon ? new Bitmap(IconPath) : null; }
+            try { return _preview ??= HasIcon ? new Bitmap(IconPath) : null; }
             catch (Exception) { return null; }
         }
     }
@@ -40,7 +41,12 @@ public partial class AppIconsViewModel : ViewModelBase
     [ObservableProperty] private string error = string.Empty;
 
     /// <summary>Shows the kept value again (after a language change or a backup import).</summary>
-    public void Refresh() => OnPropertyChanged(string.Empty);
+    public void Refresh()
+    {
+        _preview?.Dispose();
+        _preview = null;
+        OnPropertyChanged(string.Empty);
+    }
 
     [RelayCommand]
     private async Task Choose()

@@ -24,6 +24,7 @@ public partial class DebugConsoleViewModel : ViewModelBase
     private readonly Dictionary<string, string> _requests = new();
     private DevToolsClient? _client;
     private Task _connect = Task.CompletedTask;
+    private int _connects;
     private Process? _serviceLog;
     private string _serviceLogName = string.Empty;
 
@@ -116,6 +117,7 @@ public partial class DebugConsoleViewModel : ViewModelBase
 
     private async Task ConnectAsync(DevToolsTarget target)
     {
+        var connect = ++_connects;
         await CloseClientAsync();
         IsAttached = false;
         var client = new DevToolsClient();
@@ -130,6 +132,11 @@ public partial class DebugConsoleViewModel : ViewModelBase
         try
         {
             await client.ConnectAsync(target.WebSocketDebuggerUrl);
+            if (connect != _connects)
+            {
+                await client.DisposeAsync();
+                return;
+            }
             _client = client;
             await client.SendAsync("Runtime.enable");
             await SendQuietAsync("Log.enable");

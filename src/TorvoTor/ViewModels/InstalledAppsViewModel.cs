@@ -46,8 +46,8 @@ public partial class InstalledAppsViewModel : ViewModelBase
         var load = ++_loads;
         Groups.Clear();
         _listed.Clear();
+        IsLoading = _tv.HasTv;
         if (!_tv.HasTv) return;
-        IsLoading = true;
         var (apps, error) = await _apps.ListAsync(_tv.Ip);
         if (load != _loads) return;
         IsLoading = false;

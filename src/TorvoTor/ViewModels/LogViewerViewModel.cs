@@ -151,10 +151,10 @@ public partial class LogViewerViewModel : ObservableObject
     private void Load()
     {
         var session = SelectedSession?.Session;
-        _entries = session is null ? Array.Empty<LogEntry>() : LogReader.Read(session.Path);
-
         try { _readLength = session is null ? 0 : new FileInfo(session.Path).Length; }
         catch (IOException) { _readLength = 0; }
+
+        _entries = session is null ? Array.Empty<LogEntry>() : LogReader.Read(session.Path);
 
         Render();
     }

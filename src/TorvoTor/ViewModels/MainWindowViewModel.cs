@@ -26,6 +26,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             ShowModeLabel();
             ShowTv();
+            BuildCatalogGroups();
         };
     }
 

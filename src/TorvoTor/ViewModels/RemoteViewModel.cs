@@ -30,17 +30,20 @@ public partial class RemoteViewModel : ViewModelBase
         if (e.PropertyName == nameof(TvContext.Ip)) await ConnectCommand.ExecuteAsync(null);
     }
 
-    /// <summary>Connects to the chosen TV (once at a time; nothing to do when already connected to it).</summary>
+    /// <summary>Connects to the chosen TV (once at a time, then again when the TV changed meanwhile;
+    /// nothing to do when already connected to it).</summary>
     [RelayCommand]
     private Task Connect() => _connecting is { IsCompleted: false } ? _connecting : _connecting = ConnectAsync();
 
     private async Task ConnectAsync()
     {
-        if (_client.IsConnected && _client.Ip == _tv.Ip) return;
+        var ip = _tv.Ip;
+        if (_client.IsConnected && _client.Ip == ip) return;
         IsConnected = false;
         _playing = false;
         if (!_tv.HasTv) _client.Disconnect();
-        else IsConnected = await _client.ConnectAsync(_tv.Ip, "TorvoTor", TimeSpan.FromSeconds(5));
+        else IsConnected = await _client.ConnectAsync(ip, "TorvoTor", TimeSpan.FromSeconds(5));
+        if (ip != _tv.Ip) await ConnectAsync();
     }
 
     [RelayCommand(CanExecute = nameof(IsConnected))]

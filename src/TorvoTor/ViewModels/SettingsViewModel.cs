@@ -18,6 +18,8 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
 {
     private readonly ILocalizationService _localizationService;
     private readonly IDialogService _dialogService;
+    private readonly EventHandler _imported;
+    private readonly System.ComponentModel.PropertyChangedEventHandler _applicationChanged;
 
     public AppSettingsViewModel Application { get; }
 
@@ -121,12 +123,12 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
 
         var ordered = providers.OrderBy(p => p.SortOrder).ToList();
         BuildAppRows(ordered);
-        Application.Imported += (_, _) => { PushedPage = null; BuildAppRows(ordered); AppIcons.Refresh(); };
+        Application.Imported += _imported = (_, _) => { PushedPage = null; BuildAppRows(ordered); AppIcons.Refresh(); };
 
         AppIconsRow = new SettingsAppRow(() => AppIcons.LblAppIcons, appIcons);
 
         RefreshRows();
-        Application.PropertyChanged += (_, e) =>
+        Application.PropertyChanged += _applicationChanged = (_, e) =>
         {
             if (e.PropertyName == nameof(AppSettingsViewModel.SelectedLanguage))
                 RefreshRows();
@@ -253,6 +255,9 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     public void Dispose()
     {
         _localizationService.LanguageChanged -= OnLanguageChanged;
+        Application.Imported -= _imported;
+        Application.PropertyChanged -= _applicationChanged;
+        foreach (var row in AppRows) (row.Editor as IDisposable)?.Dispose();
     }
 
     public enum Page

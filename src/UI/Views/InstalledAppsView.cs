@@ -20,13 +20,16 @@ public partial class InstalledAppsView : UserControl
     {
         if (DataContext is not InstalledAppsViewModel vm || ReferenceEquals(vm, _loaded) ||
             VisualRoot is null) return;
+        if (_loaded is not null) _loaded.OnRequestDebugConsole -= OpenConsole;
         _loaded = vm;
-        // Open the diagnostic console as its own window, owned by the window hosting this view.
-        vm.OnRequestDebugConsole += console =>
-        {
-            if (TopLevel.GetTopLevel(this) is Window owner) new DebugConsoleWindow(console).Show(owner);
-        };
+        vm.OnRequestDebugConsole += OpenConsole;
         await vm.LoadCommand.ExecuteAsync(null);
+    }
+
+    // Open the diagnostic console as its own window, owned by the window hosting this view.
+    private void OpenConsole(DebugConsoleViewModel console)
+    {
+        if (TopLevel.GetTopLevel(this) is Window owner) new DebugConsoleWindow(console).Show(owner);
     }
 
     private void OnMoreClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
