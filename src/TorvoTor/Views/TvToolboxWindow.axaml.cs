@@ -32,7 +32,7 @@ public partial class TvToolboxWindow : Window
         var vm = new TvToolboxViewModel(ip);
         DataContext = vm;
         AppsList.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => BuildAppItem());
-        SystemAppsList.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => (Control)XamlClosure_21.Build_2(App.Services));
+        SystemAppsList.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => BuildSystemAppRow(App.Services));
         AgentAppsList.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => BuildAgentAppRow(App.Services));
         Opened += async (_, _) => await vm.LoadAsync();
     }
