@@ -31,8 +31,8 @@ public class CatalogTests(StandInsFixture standIns)
         Assert.NotNull(standIns.Host);
         var vm = App.Services.GetRequiredService<MainWindowViewModel>();
         await vm.EnsureReleasesLoadedAsync();
-        Assert.True(vm.Radar2ItemsBuilt);
-        Assert.False(vm.CatalogIntegWarn);
+        Assert.True(vm.IsCatalogBuilt);
+        Assert.False(vm.IsCatalogIncomplete);
         Assert.Equal(["Media", "Games", "Tools", "Other"], vm.CatalogGroups.Select(g => g.Title));
         var tools = vm.CatalogGroups.Single(g => g.Category == "tools");
         Assert.Equal("5", tools.CountText);
@@ -122,10 +122,10 @@ public class CatalogTests(StandInsFixture standIns)
         AppSettings.Default.CatalogUrl = StandInsFixture.Services + "/missing.json";
         try { await vm.EnsureReleasesLoadedAsync(); }
         finally { AppSettings.Default.CatalogUrl = url; }
-        Assert.True(vm.CatalogIntegWarn);
-        Assert.False(vm.Radar2ItemsBuilt);
+        Assert.True(vm.IsCatalogIncomplete);
+        Assert.False(vm.IsCatalogBuilt);
         await vm.EnsureReleasesLoadedAsync();
-        Assert.True(vm.Radar2ItemsBuilt);
+        Assert.True(vm.IsCatalogBuilt);
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public class StartTests
         var vm = Assert.IsType<MainWindowViewModel>(window.DataContext);
         Assert.True(vm.IsAppsSection);
 
-        var sidebar = window.GetVisualDescendants().OfType<MhsidebarView>().First();
+        var sidebar = window.GetVisualDescendants().OfType<SidebarView>().First();
         var settings = sidebar.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Tag, "Settings"));
         settings.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

@@ -35,8 +35,8 @@ public class TvTests(StandInsFixture standIns)
         var vm = App.Services.GetRequiredService<MainWindowViewModel>();
         await vm.SelectTvAsync(result.Device!);
         Assert.Equal(StandInsFixture.Tv1, AppSettings.Default.TvIp);
-        Assert.Equal("QE55Q80B", vm.McTvDeviceModel);
-        Assert.True(vm.TvMicroG.IsMicroGPresent && vm.TvMicroG.IsLocalBridgeRunning);
+        Assert.Equal("QE55Q80B", vm.TvModelName);
+        Assert.True(vm.ChosenTvStatus.IsFound && vm.ChosenTvStatus.IsConnected);
         owner.Close();
     }
 
@@ -58,7 +58,7 @@ public class TvTests(StandInsFixture standIns)
         var vm = App.Services.GetRequiredService<MainWindowViewModel>();
         await vm.ToggleModeCommand.ExecuteAsync(null);
         Assert.True(vm.IsBasicMode);
-        Assert.False(vm.IsProSection || vm.IsProAndWatchAppsVisible);
+        Assert.False(vm.IsProSection || vm.IsAnyProSection);
         Assert.Contains("no licence for this machine", vm.StatusText);
     }
 

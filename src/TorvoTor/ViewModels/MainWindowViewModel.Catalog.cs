@@ -32,10 +32,10 @@ public partial class MainWindowViewModel
     private string keywordFilter = string.Empty;
 
     [ObservableProperty]
-    private bool radar2ItemsBuilt;
+    private bool isCatalogBuilt;
 
     [ObservableProperty]
-    private bool catalogIntegWarn;
+    private bool isCatalogIncomplete;
 
     partial void OnKeywordFilterChanged(string value) => BuildCatalogGroups();
 
@@ -89,15 +89,15 @@ public partial class MainWindowViewModel
         {
             var (apps, complete) = await App.Services.GetRequiredService<CatalogService>().GetCatalogAsync();
             _catalog = apps;
-            CatalogIntegWarn = !complete;
+            IsCatalogIncomplete = !complete;
             BuildCatalogGroups();
-            Radar2ItemsBuilt = true;
+            IsCatalogBuilt = true;
             _ = App.Services.GetRequiredService<UpdateService>().CheckAtStartAsync();
         }
         catch (Exception ex)
         {
             Trace.WriteLine($"[Catalog] Couldn't load {Helpers.AppSettings.Default.CatalogUrl}: {ex.Message}");
-            CatalogIntegWarn = true;
+            IsCatalogIncomplete = true;
         }
         finally { IsBusy = false; }
     }

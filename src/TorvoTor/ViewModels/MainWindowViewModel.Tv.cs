@@ -23,12 +23,12 @@ public partial class MainWindowViewModel
     // ----- the chosen TV -----
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasMcTv))]
-    private string mcTvDeviceModel = string.Empty;
+    [NotifyPropertyChangedFor(nameof(HasTvModelName))]
+    private string tvModelName = string.Empty;
 
-    public bool HasMcTv => !string.IsNullOrEmpty(McTvDeviceModel);
+    public bool HasTvModelName => !string.IsNullOrEmpty(TvModelName);
 
-    public TvStatus TvMicroG { get; } = new();
+    public TvStatus ChosenTvStatus { get; } = new();
 
     [ObservableProperty]
     private string tvName = string.Empty;
@@ -85,8 +85,8 @@ public partial class MainWindowViewModel
         var debugOpen = await TvApi.IsPortOpenAsync(ip, SdbClient.Port);
         var connected = debugOpen && (await Sdb.ConnectAsync(ip)).Ok;
         Tv.Device = new NetworkDevice(ip, info?.Name ?? device.DeviceName, info?.ModelName ?? device.ModelName, debugOpen);
-        TvMicroG.IsMicroGPresent = info is not null;
-        TvMicroG.IsLocalBridgeRunning = connected;
+        ChosenTvStatus.IsFound = info is not null;
+        ChosenTvStatus.IsConnected = connected;
         ShowTv();
         StatusText = string.Format(L(info is null ? "statusTvNoAnswer" : connected ? "statusTvConnected" : "statusTvNoSdb"), TvName);
         Trace.WriteLine($"[TV] {ip}: {info?.ModelName ?? "no answer"}, developer mode {info?.DeveloperMode}, sdb connected {connected}");
@@ -98,7 +98,7 @@ public partial class MainWindowViewModel
         var d = Tv.Device;
         TvName = d is null ? L("lblNoTvChosen") : string.IsNullOrEmpty(d.DeviceName) ? L("tvCardSamsungTv") : d.DeviceName;
         TvSubtitle = d is null ? string.Empty : string.IsNullOrEmpty(d.ModelName) ? d.IpAddress : $"{d.ModelName} · {d.IpAddress}";
-        McTvDeviceModel = d?.ModelName ?? string.Empty;
+        TvModelName = d?.ModelName ?? string.Empty;
     }
 
     [RelayCommand]

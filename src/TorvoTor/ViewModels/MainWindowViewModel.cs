@@ -54,7 +54,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsAppsSection), nameof(IsRemoteSection), nameof(IsLauncherSection), nameof(IsWatchSection),
         nameof(IsSettingsSection), nameof(IsProSection), nameof(IsUpPlusSection), nameof(IsAdbDoctorSection),
-        nameof(IsCloudSuiteSection), nameof(IsCloudSuiteApkUploadSection), nameof(IsProAndWatchAppsVisible))]
+        nameof(IsCloudSuiteSection), nameof(IsCloudSuiteApkUploadSection), nameof(IsAnyProSection))]
     private string currentSection = AppsSection;
 
     public bool IsAppsSection => CurrentSection == AppsSection;
@@ -68,7 +68,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool IsAdbDoctorSection => IsProMode && CurrentSection == AdbDoctorSection;
     public bool IsCloudSuiteSection => IsProMode && CurrentSection == CloudSuiteSection;
     public bool IsCloudSuiteApkUploadSection => IsProMode && CurrentSection == ApkUploadSection;
-    public bool IsProAndWatchAppsVisible => IsProSection || IsUpPlusSection || IsAdbDoctorSection || IsCloudSuiteSection || IsCloudSuiteApkUploadSection;
+    public bool IsAnyProSection => IsProSection || IsUpPlusSection || IsAdbDoctorSection || IsCloudSuiteSection || IsCloudSuiteApkUploadSection;
 
     [ObservableProperty]
     private bool isBusy;
@@ -76,7 +76,7 @@ public partial class MainWindowViewModel : ViewModelBase
     // ----- mode (the licence server's answer) -----
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsBasicMode), nameof(IsProAndWatchAppsVisible))]
+    [NotifyPropertyChangedFor(nameof(IsBasicMode), nameof(IsAnyProSection))]
     private bool isProMode;
 
     [ObservableProperty]
@@ -153,8 +153,8 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>The header's dot: the chosen TV found, and connected.</summary>
     public partial class TvStatus : ObservableObject
     {
-        [ObservableProperty] private bool isMicroGPresent;
-        [ObservableProperty] private bool isLocalBridgeRunning;
+        [ObservableProperty] private bool isFound;
+        [ObservableProperty] private bool isConnected;
     }
 
     /// <summary>The Samsung account used for certificates.</summary>

@@ -15,7 +15,7 @@ public abstract class PlainSectionView : UserControl
     }
 }
 
-public sealed class ProMhView() : PlainSectionView("TabPro");
+public sealed class ProView() : PlainSectionView("TabPro");
 public sealed class UpPlusView() : PlainSectionView("TabUpPlus");
 public sealed class AdbDoctorView() : PlainSectionView("TabAdbDoctor");
 public sealed class CloudSuiteView() : PlainSectionView("TabCloudSuite");
