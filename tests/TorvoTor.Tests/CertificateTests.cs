@@ -71,8 +71,8 @@ public class CertificateTests(StandInsFixture standIns)
     public void Stages_run_in_order_with_their_texts_and_levels()
     {
         Assert.Equal(new[] { CertificateStage.ReadingDuid, CertificateStage.SigningIn, CertificateStage.CreatingAuthor,
-            CertificateStage.CreatingDistributor, CertificateStage.Saving }, CertificateStages.Steps.Select(s => s.Item1));
-        Assert.All(CertificateStages.Steps, s => Assert.StartsWith("certStage", s.Item2));
+            CertificateStage.CreatingDistributor, CertificateStage.Saving }, CertificateStages.Steps.Select(s => s.Stage));
+        Assert.All(CertificateStages.Steps, s => Assert.StartsWith("certStage", s.TextKey));
         Assert.Equal("certLevelPublic", CertificateStages.LevelKey(CertificatePrivilegeLevel.Public));
         Assert.Equal("certLevelPartner", CertificateStages.LevelKey(CertificatePrivilegeLevel.Partner));
     }

@@ -9,7 +9,7 @@ public enum CertificateStage { ReadingDuid, SigningIn, CreatingAuthor, CreatingD
 /// <summary>The flow's steps in order, with the text each shows.</summary>
 public static class CertificateStages
 {
-    public static readonly (CertificateStage, string)[] Steps =
+    public static readonly (CertificateStage Stage, string TextKey)[] Steps =
     {
         (CertificateStage.ReadingDuid, "certStageReadingDuid"),
         (CertificateStage.SigningIn, "certStageSigningIn"),

@@ -38,5 +38,5 @@ public static partial class CameraPipConfigInjector
         }).ToArray()),
         ["mosaicStyle"] = settings.MosaicStyle,
         ["sound"] = settings.Sound
-    }.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
+    }.ToJsonString();
 }

@@ -3,6 +3,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TorvoTor.Services;
 
 namespace TorvoTor.Remote;
 
@@ -17,7 +18,7 @@ public sealed class SamsungRemoteClient
     public bool IsConnected => _socket?.State == WebSocketState.Open;
 
     public static Uri ChannelUri(string ip, string name) =>
-        new($"ws://{ip}:8001/api/v2/channels/samsung.remote.control?name={Convert.ToBase64String(Encoding.UTF8.GetBytes(name))}");
+        new($"ws://{ip}:{TvApi.Port}/api/v2/channels/samsung.remote.control?name={Convert.ToBase64String(Encoding.UTF8.GetBytes(name))}");
 
     public static string KeyMessage(string key) => JsonSerializer.Serialize(new
     {

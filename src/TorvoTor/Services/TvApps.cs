@@ -42,7 +42,7 @@ public sealed partial class TvApps
     {
         try
         {
-            using var response = await Http.PostAsync($"http://{ip}:8001/api/v2/applications/{Uri.EscapeDataString(id)}", null);
+            using var response = await Http.PostAsync($"http://{ip}:{TvApi.Port}/api/v2/applications/{Uri.EscapeDataString(id)}", null);
             return new SdbResult(response.IsSuccessStatusCode ? 0 : 1, $"reason: {(int)response.StatusCode} {response.ReasonPhrase}");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)

@@ -27,7 +27,7 @@ public partial class CameraPipSettingsViewModel : ViewModelBase, IDisposable
     private bool _sound = true;
 
     public bool HasCameras => Cameras.Count > 0;
-    public bool CanAddCamera => Cameras.Count < 4;
+    public bool CanAddCamera => Cameras.Count < CameraPipConfigInjector.MaxCameras;
 
     // --- Localized text bindings ---
 
@@ -41,7 +41,7 @@ public partial class CameraPipSettingsViewModel : ViewModelBase, IDisposable
     public string LblAddCamera => _localizationService.GetString("lblAddCamera");
     public string LblNoCameras => _localizationService.GetString("lblNoCameras");
     public string LblCameraPipMaxCameras =>
-        string.Format(_localizationService.GetString("lblCameraPipMaxCameras"), 4);
+        string.Format(_localizationService.GetString("lblCameraPipMaxCameras"), CameraPipConfigInjector.MaxCameras);
     public string LblCameraPipMosaicStyle => _localizationService.GetString("lblCameraPipMosaicStyle");
     public string LblCameraPipMosaicStyleHint => _localizationService.GetString("lblCameraPipMosaicStyleHint");
     public string LblCameraPipSound => _localizationService.GetString("lblCameraPipSound");
@@ -61,7 +61,7 @@ public partial class CameraPipSettingsViewModel : ViewModelBase, IDisposable
         try
         {
             var settings = CameraPipConfigInjector.ParseSettingsJson(AppSettings.Default.CameraPipConfigJson);
-            foreach (var c in settings.Cameras.Take(4))
+            foreach (var c in settings.Cameras.Take(CameraPipConfigInjector.MaxCameras))
             {
                 var entry = new CameraPipCameraEntry { Name = c.Name, VideoUrl = c.VideoUrl, MjpegUrl = c.MjpegUrl };
                 entry.PropertyChanged += OnCameraPropertyChanged;

@@ -47,10 +47,10 @@ namespace TorvoTor.Views
 			CancelText = localize("lblCancel");
 			CloseText = localize("btn_Close");
 
-			foreach (var step in StepList.Build(CertificateStages.Steps.Select(s => localize(s.Item2)), true))
+			foreach (var step in StepList.Build(CertificateStages.Steps.Select(s => localize(s.TextKey)), true))
 				Steps.Add(step);
 			for (var i = 0; i < CertificateStages.Steps.Length; i++)
-				_index[CertificateStages.Steps[i].Item1] = i;
+				_index[CertificateStages.Steps[i].Stage] = i;
 
 			// The current step explains what a click there will open - knowing
 			// the page before it appears is the point of saying so.

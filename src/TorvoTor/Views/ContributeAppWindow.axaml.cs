@@ -138,8 +138,8 @@ public partial class ContributeAppWindow : Window
         TextBox? first = null;
         foreach (var (key, box, error) in fields)
         {
-            var found = errors.TryGetValue(key, out var subTag);
-            error.Text = found ? _localize(subTag!) : "";
+            var found = errors.TryGetValue(key, out var messageKey);
+            error.Text = found ? _localize(messageKey!) : "";
             error.IsVisible = found;
             if (found && first is null) first = box;
         }

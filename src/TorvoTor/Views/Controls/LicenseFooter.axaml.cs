@@ -10,7 +10,7 @@ namespace TorvoTor.Views.Controls
         {
             InitializeComponent();
 
-            // Symbole per Code:
+            // Texts and links set in code:
             CopyrightText.Text          = $"© {DateTime.Now.Year} · ";
             LicenseLink.NavigateUri     = new Uri("https://github.com/example-owner/example-app/blob/beta/LICENSE");
             AuthorLink.Content          = "Alex Example";

@@ -7,7 +7,7 @@ using Avalonia.Controls;
 namespace TorvoTor.Views.Controls;
 
 /// <summary>
-/// 单页向导的步骤导航列表。输入一组步骤标题，用来回答“现在到了第几步、下一步是什么”。
+/// The step list of a one-page wizard. Given the steps' titles, it answers "which step is this, and what comes next".
 /// </summary>
 public partial class StepList : UserControl
 {
@@ -22,7 +22,7 @@ public partial class StepList : UserControl
         set => SetValue(ItemsProperty, value);
     }
 
-    /// <summary>按标题顺序建步骤，序号从 1 起；keepDoneDetails 保留完成态备注。</summary>
+    /// <summary>Builds the steps in the titles' order, numbered from 1; keepDoneDetails keeps a finished step's detail.</summary>
     public static ObservableCollection<StepItem> Build(
         IEnumerable<string> titles, bool keepDoneDetails = false)
     {
@@ -32,8 +32,8 @@ public partial class StepList : UserControl
         return items;
     }
 
-    /// <summary>把下标之前标完成、下标处设为进行中、之后待办。
-    /// 已有步骤失败时保持原样，避免后续进度事件把失败态冲掉。</summary>
+    /// <summary>Marks the steps before the index done, the one at the index active and the rest to do.
+    /// Once a step has failed nothing changes, so that later progress does not wipe out the failure.</summary>
     public static void SetCurrent(IList<StepItem> items, int index)
     {
         if (items.Any(i => i.IsFailed)) return;
@@ -43,7 +43,7 @@ public partial class StepList : UserControl
                 : StepState.Todo;
     }
 
-    /// <summary>把当前进行中（或最后）的步骤置为失败并附上原因。</summary>
+    /// <summary>Marks the active (or else the last) step failed, with the reason.</summary>
     public static void Fail(IList<StepItem> items, string message)
     {
         var target = items.FirstOrDefault(i => i.IsActive) ?? items.LastOrDefault();
