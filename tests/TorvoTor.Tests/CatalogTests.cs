@@ -26,7 +26,7 @@ public class CatalogTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J9_catalog_grouped_with_counts_show_all_filter_and_badges()
+    public async Task Catalog_grouped_with_counts_show_all_filter_and_badges()
     {
         Assert.NotNull(standIns.Host);
         var vm = App.Services.GetRequiredService<MainWindowViewModel>();
@@ -56,7 +56,7 @@ public class CatalogTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J10_app_sheet_loads_screenshot_and_assets_keeps_toggles_and_returns_the_chosen_asset()
+    public async Task App_sheet_loads_screenshot_and_assets_keeps_toggles_and_returns_the_chosen_asset()
     {
         var catalog = App.Services.GetRequiredService<CatalogService>();
         var localization = App.Services.GetRequiredService<ILocalizationService>();
@@ -92,7 +92,7 @@ public class CatalogTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J20_update_check_shows_the_dialog_downloads_the_update_and_hands_it_on()
+    public async Task Update_check_shows_the_dialog_downloads_the_update_and_hands_it_on()
     {
         var settings = App.Services.GetRequiredService<SettingsViewModel>();
         var updates = App.Services.GetRequiredService<UpdateService>();

@@ -27,7 +27,7 @@ public class CertificateTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J12_prepare_certificate_signs_in_saves_both_and_obeys_force_login()
+    public async Task Prepare_certificate_signs_in_saves_both_and_obeys_force_login()
     {
         using var http = new HttpClient();
         var service = App.Services.GetRequiredService<SamsungCertificateService>();

@@ -22,7 +22,7 @@ public class DebugConsoleTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J7_console_attaches_evaluates_shows_output_and_detaches_on_close()
+    public async Task Console_attaches_evaluates_shows_output_and_detaches_on_close()
     {
         var sdb = App.Services.GetRequiredService<SdbClient>();
         var started = await sdb.RunAsync(Tv, "shell", "0", "debug", App1);

@@ -57,9 +57,9 @@ public class InstallTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J11_installs_an_app_asking_its_fields_with_an_own_certificate()
+    public async Task Installs_an_app_asking_its_fields_with_an_own_certificate()
     {
-        UseOwnCertificate("own-j11");
+        UseOwnCertificate("own-fields");
         Installing(deletePrevious: false, tryOverwrite: true, launch: true, keep: true);
         var main = App.CreateMainWindow();
         main.Show();
@@ -95,9 +95,9 @@ public class InstallTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J6_update_installs_the_catalogs_newer_release()
+    public async Task Update_installs_the_catalogs_newer_release()
     {
-        UseOwnCertificate("own-j6");
+        UseOwnCertificate("own-update");
         Installing(deletePrevious: true, tryOverwrite: true, launch: false, keep: false);
         var service = App.Services.GetRequiredService<InstallService>();
         var hello = new CatalogApp { Name = "Hello TV", Repo = "community/hello-tv", OutputName = "HelloTv.wgt" };

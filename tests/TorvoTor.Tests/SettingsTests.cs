@@ -32,7 +32,7 @@ public class SettingsTests
     private static bool Shows(Window w, string text) => w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text);
 
     [AvaloniaFact]
-    public void J13_installing_switches_and_own_certificates_are_kept()
+    public void Installing_switches_and_own_certificates_are_kept()
     {
         var vm = Vm;
         Directory.CreateDirectory(Path.Combine(AppSettings.DataFolder, "certificates"));
@@ -54,7 +54,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void J14_each_app_editor_opens_and_keeps_its_values()
+    public void Each_app_editor_opens_and_keeps_its_values()
     {
         var vm = Vm;
         var window = Show(new SettingsView { DataContext = vm });
@@ -89,7 +89,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void J15_german_switches_open_views_at_once_and_is_kept()
+    public void German_switches_open_views_at_once_and_is_kept()
     {
         var vm = Vm;
         var window = Show(new SettingsView { DataContext = vm });
@@ -121,7 +121,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public async Task J16_backup_exports_imports_and_refuses_other_files()
+    public async Task Backup_exports_imports_and_refuses_other_files()
     {
         var file = Path.Combine(TestApp.ConfigHome, "backup.json");
         var picked = new PickedFiles(file);
@@ -143,7 +143,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void J17_advanced_channel_token_and_duids_are_kept()
+    public void Advanced_channel_token_and_duids_are_kept()
     {
         var app = Vm.Application;
         app.SelectedReleaseChannel = app.ReleaseChannels.Single(c => c.Value == "beta");
@@ -159,7 +159,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void J18_contribute_window_shows_fields_per_source_and_errors_under_fields()
+    public void Contribute_window_shows_fields_per_source_and_errors_under_fields()
     {
         var window = new ContributeAppWindow(Loc.GetString);
         window.Show();
@@ -177,7 +177,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void J19_log_viewer_reads_this_run_with_levels_filters_search_and_follows()
+    public void Log_viewer_reads_this_run_with_levels_filters_search_and_follows()
     {
         FileLog.Start();
         Trace.TraceWarning("disk almost full");

@@ -10,7 +10,7 @@ namespace TorvoTor.Tests;
 public class StartTests
 {
     [AvaloniaFact]
-    public void J1_main_window_opens_and_the_sidebar_switches_sections()
+    public void Main_window_opens_and_the_sidebar_switches_sections()
     {
         var window = App.CreateMainWindow();
         window.Show();

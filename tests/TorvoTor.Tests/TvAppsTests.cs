@@ -44,7 +44,7 @@ public class TvAppsTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J3_remote_sends_keys_from_buttons_and_keyboard_and_is_disabled_without_a_tv()
+    public async Task Remote_sends_keys_from_buttons_and_keyboard_and_is_disabled_without_a_tv()
     {
         var tv = Get<TvContext>();
         var vm = Get<RemoteViewModel>();
@@ -73,7 +73,7 @@ public class TvAppsTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J6_installed_apps_are_grouped_run_stopped_debugged_and_uninstalled_where_allowed()
+    public async Task Installed_apps_are_grouped_run_stopped_debugged_and_uninstalled_where_allowed()
     {
         await InstallAsync("MyApP00001.MyApp", "My App");
         Get<TvContext>().Device = new NetworkDevice(Tv1);
@@ -106,7 +106,7 @@ public class TvAppsTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J8_toolbox_lists_the_three_kinds_and_each_launch_button_starts_its_app()
+    public async Task Toolbox_lists_the_three_kinds_and_each_launch_button_starts_its_app()
     {
         await InstallAsync("ToOlbx0001.Notes", "Notes");
         await InstallAsync("AgEnTx0001.KeyAgent", "Key Agent");

@@ -14,7 +14,7 @@ namespace TorvoTor.Tests;
 public class TvTests(StandInsFixture standIns)
 {
     [AvaloniaFact]
-    public async Task J2_scan_lists_both_tvs_a_typed_ip_is_chosen_and_shown()
+    public async Task Scan_lists_both_tvs_a_typed_ip_is_chosen_and_shown()
     {
         var devices = await NetworkScanner.ScanAsync(AppSettings.Default.ScanSubnet);
         Assert.Equal(new[] { (StandInsFixture.Tv1, true), (StandInsFixture.Tv2, false) },
@@ -41,7 +41,7 @@ public class TvTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J4_device_info_rows_come_from_rest_and_sdb_capability()
+    public async Task Device_info_rows_come_from_rest_and_sdb_capability()
     {
         var vm = new DeviceInfoViewModel(StandInsFixture.Tv1, App.Services.GetRequiredService<SdbClient>());
         await vm.LoadCommand.ExecuteAsync(null);
@@ -53,7 +53,7 @@ public class TvTests(StandInsFixture standIns)
     }
 
     [AvaloniaFact]
-    public async Task J21_pro_is_refused_by_the_licence_server_and_basic_stays()
+    public async Task Pro_is_refused_by_the_licence_server_and_basic_stays()
     {
         var vm = App.Services.GetRequiredService<MainWindowViewModel>();
         await vm.ToggleModeCommand.ExecuteAsync(null);
@@ -103,7 +103,7 @@ public class TvTests(StandInsFixture standIns)
 public class DevModeGuideTests(StandInsFixture standIns)
 {
     [AvaloniaFact]
-    public async Task J5_guide_cancel_keeps_the_chosen_tv_and_ready_continues_with_true()
+    public async Task Guide_cancel_keeps_the_chosen_tv_and_ready_continues_with_true()
     {
         var tv = standIns.Host.Tvs[1];
         var main = App.Services.GetRequiredService<MainWindowViewModel>();
